@@ -375,10 +375,10 @@ namespace ContratsGages
         {
             if (e.TakerUid != taker.Uid) return "err-not-yours";
             if (e.State != EngagementState.EnCours && e.State != EngagementState.Rempli) return "err-not-active";
-            if (c.Remise != Remise.EnMainPropre) return "err-remise-hand";
+            if (c.Remise == Remise.EnMainPropre) return "err-remise-hand";
             if ((c.Kind == ContractKind.Prime || c.Kind == ContractKind.Expedition) && e.State != EngagementState.Rempli)
                 return "err-not-fulfilled";
-            if (c.Kind == ContractKind.Ouvrage && MissingWants(taker, c, taker.Lang).Count > 0) return "err-missing-items";
+            if (c.Kind == ContractKind.Commande && MissingWants(taker, c, taker.Lang).Count > 0) return "err-missing-items";
             if (!NearBoard(taker, c)) return "err-too-far-board";
             return null;
         }
@@ -393,7 +393,7 @@ namespace ContratsGages
             if (problem == "err-missing-items") return MissingOutcome(taker, c);
             if (problem != null) return Outcome.Fail(problem);
 
-            if (c.Kind == ContractKind.Ouvrage)
+            if (c.Kind == ContractKind.Commande)
             {
                 var goods = new List<ItemStack>();
                 if (!TakeWants(taker, c, goods)) return MissingOutcome(taker, c);
@@ -422,7 +422,7 @@ namespace ContratsGages
             if (taker == null) return "err-taker-offline";
             if (issuer.Eye == null || taker.Eye == null || issuer.Eye.DistanceTo(taker.Eye) > cfg.HandshakeReach)
                 return "err-taker-far";
-            if (c.Kind == ContractKind.Ouvrage && MissingWants(taker, c, taker.Lang).Count > 0)
+            if (c.Kind == ContractKind.Commande && MissingWants(taker, c, taker.Lang).Count > 0)
                 return "err-taker-missing-items";
             return null;
         }
@@ -482,7 +482,7 @@ namespace ContratsGages
             if (problem != null) return Outcome.Fail(problem);
 
             // Les ouvrages quittent le sac seulement au moment où le règlement a lieu pour de bon.
-            if (c.Kind == ContractKind.Ouvrage)
+            if (c.Kind == ContractKind.Commande)
             {
                 var goods = new List<ItemStack>();
                 if (!TakeWants(taker, c, goods)) return MissingOutcome(taker, c);
@@ -1002,7 +1002,7 @@ namespace ContratsGages
             if (c.State != ContractState.Ouvert) return;
             if (c.EngagedLots == 0 && c.FreeLots == 0)
             {
-                c.State = cancelled && c.SettledLots == 0 ? ContractState.Annule : ContractState.Solde;
+                c.State = cancelled && c.SettledLots == 0 ? ContractState.Annule : ContractState.Clos;
                 c.ClosedHours = Now;
                 c.ClosedUtc = Term.RealNow;
             }

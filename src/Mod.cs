@@ -24,7 +24,7 @@ namespace ContratsGages
 
         /// <summary>Whether an engagement is still under way.</summary>
         public static bool IsActive(this EngagementState s)
-            => s == EngagementState.Prise || s == EngagementState.PasPret || s == EngagementState.Litige;
+            => s == EngagementState.EnCours || s == EngagementState.Rempli || s == EngagementState.Litige;
 
         /// <summary>The holder a contract gets by default, depending on what the contract is.</summary>
         public static Holder DefaultHolder(this ContractKind kind, bool crown)

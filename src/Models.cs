@@ -86,7 +86,7 @@ namespace ContratsGages
         /// <summary>Brings a contract saved by an earlier version up to date.</summary>
         public void Migrate()
         {
-            if (Kind == ContractKind.Prime && Wants.Count == 0 && Item != null)
+            if (Kind == ContractKind.Commande && Wants.Count == 0 && Item != null)
             {
                 Wants.Add(new Want { Item = Item, AnyVariant = AnyVariant, Quantity = Math.Max(1, Quantity) });
                 Item = null;

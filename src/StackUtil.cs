@@ -24,7 +24,7 @@ public static class StackUtil
         return !string.IsNullOrEmpty(s) && s != key && !s.Contains('{') ? s : stack.GetName();
     }
 
-    public static string Name(StackData data, IWorldAccessor world, string lang = null)
+    public static string Name(this StackData data, IWorldAccessor world, string lang = null)
     {
         var stack = data.Resolve(world);
         return stack == null ? data.Code : Name(stack, lang);

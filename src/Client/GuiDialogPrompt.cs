@@ -19,14 +19,14 @@ public class GuiDialogPrompt : GuiDialogDocument
     string value = "";
 
     public GuiDialogPrompt(CgClient cg, string title, string message, string confirm,
-        bool withInput, int maxLength, Action<string> onConfirm) : base(cg)
+        bool multiline, int limit, Action<string> accept) : base(cg)
     {
         this.title = title;
         this.message = message;
         this.confirm = confirm;
-        this.withInput = withInput;
-        this.maxLength = maxLength;
-        this.onConfirm = onConfirm;
+        this.withInput = multiline;
+        this.maxLength = limit;
+        this.onConfirm = accept;
         Compose();
     }
 

@@ -284,7 +284,7 @@ public class CgClient : IDisposable
     public int CountInBags(string code, bool anyVariant)
     {
         int count = 0;
-        foreach (string inventory in new[] { GlobalConstants.hotbarInvClassName, GlobalConstants.backpackInvClassName })
+        foreach (string inventory in new[] { GlobalConstants.hotBarInvClassName, GlobalConstants.backpackInvClassName })
         {
             IInventory bag = Api.World.Player?.InventoryManager.GetOwnInventory(inventory);
             if (bag == null) continue;

@@ -5,6 +5,7 @@ using System.Text;
 using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
@@ -317,7 +318,7 @@ public class CgServer
                 break;
 
             case "cg.draft-close":
-                Drafts.Close(player);
+                Drafts.Close(player, true);
                 break;
 
             case "cg.draft-boards":
@@ -473,7 +474,7 @@ public class CgServer
     {
         var active = player.InventoryManager.ActiveHotbarSlot;
         if (Papers.KindOf(active?.Itemstack) == "formulaire") return active;
-        foreach (var invId in new[] { GlobalConstants.hotbarInvClassName, GlobalConstants.backpackInvClassName })
+        foreach (var invId in new[] { GlobalConstants.hotBarInvClassName, GlobalConstants.backpackInvClassName })
         {
             var inv = player.InventoryManager.GetOwnInventory(invId);
             if (inv == null) continue;

@@ -8,7 +8,6 @@ namespace ContratsGages
     /// </summary>
     public enum EngagementState { EnCours, Rempli, Regle, Abandonne, Perime, Litige, Rembourse }
 
-    public enum InkButtonStyle { Ink, Wax, Gold }
     public enum Remise { AuTableau, EnMainPropre }
 
     /// <summary>

@@ -97,7 +97,7 @@ namespace ContratsGages
                 sheet.Text(v.Lots == 1 ? L.Get("doc-places-one", v.Free) : L.Get("doc-places", v.Free, v.Lots),
                     Ink.Body(14), 0, -1, 2);
             if (v.Role == "taker" && v.Remise == Remise.EnMainPropre && v.Mine != null &&
-                (v.Mine.State == EngagementState.Engage || v.Mine.State == EngagementState.Rejete))
+                (v.Mine.State == EngagementState.EnCours || v.Mine.State == EngagementState.Rempli))
             {
                 sheet.Y += 4;
                 sheet.Text(L.Get("doc-hint-hand"), Ink.BodyItalic(13), 0, -1, 2);
@@ -135,7 +135,7 @@ namespace ContratsGages
             {
                 case ContractKind.Commande:
                     bool engaged = v.Role == "taker" && v.Mine != null &&
-                        (v.Mine.State == EngagementState.Engage || v.Mine.State == EngagementState.Rejete);
+                        (v.Mine.State == EngagementState.EnCours || v.Mine.State == EngagementState.Rempli);
                     int lines = v.Wants.Count;
                     double iconSize = lines > 1 ? 36 : 46;
                     foreach (var w in v.Wants)
@@ -201,7 +201,7 @@ namespace ContratsGages
                     s.Text(L.Get("doc-asked-expedition", v.PlaceName, v.Radius), Ink.Body(16), 0, -1, 4);
                     if (v.Mine != null)
                     {
-                        bool here = v.Mine.State == EngagementState.Rejete || v.Mine.State == EngagementState.Propose;
+                        bool here = v.Mine.State == EngagementState.Rempli || v.Mine.State == EngagementState.Regle;
                         s.Text(L.Get(here ? "doc-place-reached" : "doc-place-not-reached"),
                             Ink.Colored(Ink.BodyItalic(13), here ? Ink.Good : Ink.Soft), 0, -1, 4);
                     }
@@ -254,12 +254,12 @@ namespace ContratsGages
             string close = L.Get("ui-close");
             if (v.Role == "taker" && v.Mine != null)
             {
-                if (v.Mine.State != EngagementState.Engage && v.Mine.State != EngagementState.Rejete)
+                if (v.Mine.State != EngagementState.EnCours && v.Mine.State != EngagementState.Rempli)
                 {
                     s.Buttons((close, () => TryClose(), InkButtonStyle.Ink, true, ""));
                     return;
                 }
-                if (v.Remise == Remise.DoigtMouille)
+                if (v.Remise == Remise.AuTableau)
                 {
                     s.Buttons(
                         (L.Get("doc-dispute"), () => { Cg.AskDispute(v); return true; }, InkButtonStyle.Ink, v.CanDispute, ""),

@@ -67,11 +67,13 @@ namespace ContratsGages
         public void Draw(double x, double y, double w, double h, DrawDelegateWithBounds draw) =>
             C.AddStaticCustomDraw(ElementBounds.Fixed(x, y, w, h), draw);
 
-        public void Rule(double gapBefore = 4, double gapAfter = 12)
+        /// <summary>A rule; a thickness of 2 or more draws that many rules, 3 pixels apart.</summary>
+        public void Rule(double gapBefore = 4, double gapAfter = 12, int thickness = 1)
         {
             Y += gapBefore;
             double top = Y;
-            Draw(Pad, top - 4, Inner, 8, (ctx, _, b) => Ink.Rule(ctx, b.drawX, b.drawX + b.OuterWidth, b.drawY + b.OuterHeight / 2, 0.55));
+            Draw(Pad, top - 4, Inner, 8, (ctx, _, b) => { for (int i = 0; i < thickness; i++)
+                Ink.Rule(ctx, b.drawX, b.drawX + b.OuterWidth, b.drawY + b.OuterHeight / 2 + (i - (thickness - 1) / 2.0) * GuiElement.scaled(3), 0.55); });
             Y += gapAfter;
         }
 
@@ -82,15 +84,19 @@ namespace ContratsGages
             C.AddInteractiveElement(new GuiElementItemIcon(Capi, ElementBounds.Fixed(x, y, size, size), stack, frame), NextKey("icon"));
 
         public GuiElementInkButton Button(string text, ActionConsumable onClick, double x, double y, double w, double h,
-            InkButtonStyle style = InkButtonStyle.Ink, bool enabled = true, string hoverReason = "", float fontSize = 16)
+            InkButtonStyle style = InkButtonStyle.Ink, bool enabled = true, string hoverReason = "", float size = 16)
         {
-            var button = new GuiElementInkButton(Capi, text, onClick, ElementBounds.Fixed(x, y, w, h), style, fontSize);
+            var button = new GuiElementInkButton(Capi, text, onClick, ElementBounds.Fixed(x, y, w, h), style, size);
             button.Enabled = enabled;
             C.AddInteractiveElement(button, NextKey("btn"));
             if (!enabled && hoverReason.Length > 0)
                 C.AddHoverText(hoverReason, CairoFont.WhiteSmallText(), 280, ElementBounds.Fixed(x, y, w, h), NextKey("hover"));
             return button;
         }
+
+        /// <summary>Lays a row of buttons without hover reasons.</summary>
+        public void Buttons(params (string text, ActionConsumable onClick, InkButtonStyle style, bool enabled)[] buttons) =>
+            Buttons(Array.ConvertAll(buttons, b => (b.text, b.onClick, b.style, b.enabled, "")));
 
         /// <summary>Lays a row of buttons, widths carried by their text, packed to the right edge.</summary>
         public void Buttons(params (string text, ActionConsumable onClick, InkButtonStyle style, bool enabled, string hoverReason)[] buttons)

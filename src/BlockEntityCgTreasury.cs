@@ -1,0 +1,51 @@
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+
+namespace ContratsGages;
+
+/// <summary>
+/// The Crown's treasury chest: known to the books as soon as it stands, its name kept with it; what players
+/// put in or take out is written in the ledger. Staff name it by sneaking as they open it.
+/// </summary>
+public class BlockEntityCgTreasury : BlockEntityContainer
+{
+    InventoryGeneric inventory;
+    public string TreasuryName = "";
+
+    public override InventoryBase Inventory => inventory;
+
+    TreasuryBook Book => Api?.ModLoader.GetModSystem<CgMod>()?.Server?.Treasury;
+
+    public override void Initialize(ICoreAPI api)
+    {
+        base.Initialize(api);
+        if (inventory == null)
+        {
+            inventory = new InventoryGeneric(16, "cgtreasury-" + TreasuryBook.IdOf(Pos), api);
+            inventory.OnInventoryOpened += player => Book?.Opened(this, player);
+            inventory.OnInventoryClosed += player => Book?.Closed(this, player, false);
+        }
+        if (api.Side == EnumAppSide.Server) Book?.Attach(this);
+    }
+
+    public void SetName(string name)
+    {
+        TreasuryName = name;
+        MarkDirty(true);
+    }
+
+    public override void OnBlockBroken(IPlayer byPlayer = null) => Book?.Detach(this, byPlayer);
+
+    public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
+    {
+        if (Api.Side != EnumAppSide.Server || byPlayer is not IServerPlayer player) return true;
+        if (player.Entity.Controls.ShiftKey && new PlayerActor(player, (ICoreServerAPI)Api).IsStaff)
+        {
+            CgMod.SendTo((ICoreServerAPI)Api, player, Act.TreasuryPrompt,
+                new PlaceDto { Name = TreasuryName, X = Pos.X, Y = Pos.Y, Z = Pos.Z, Dim = Pos.dimension });
+            return true;
+        }
+        player.InventoryManager.OpenInventory(inventory);
+        return true;
+    }
+}

@@ -1,0 +1,51 @@
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace ContratsGages;
+
+/// <summary>
+/// The tronc (alms box): coins held in hand are slid in; without coins, in purse mode, the giver is asked how
+/// much to give from the purse. Only whom the books allow (staff, or build rights on its claim) opens it,
+/// by sneaking, to empty it; that is logged.
+/// </summary>
+public class BlockEntityCgTronc : BlockEntityContainer
+{
+    InventoryGeneric inventory;
+
+    public override InventoryBase Inventory => inventory;
+
+    TreasuryBook Book => Api?.ModLoader.GetModSystem<CgMod>()?.Server?.Treasury;
+
+    public static BlockPos PosOf(PlaceDto place) => new BlockPos(place.X, place.Y, place.Z, place.Dim);
+
+    public override void Initialize(ICoreAPI api)
+    {
+        base.Initialize(api);
+        if (inventory != null) return;
+        inventory = new InventoryGeneric(8, "cgtronc-" + TreasuryBook.IdOf(Pos), api);
+        inventory.OnInventoryOpened += player => Book?.Opened(this, player);
+        inventory.OnInventoryClosed += player => Book?.Closed(this, player, true);
+    }
+
+    public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
+    {
+        if (Api.Side != EnumAppSide.Server || byPlayer is not IServerPlayer player || Book == null) return true;
+        var sapi = (ICoreServerAPI)Api;
+        var actor = new PlayerActor(player, sapi);
+        var hand = player.InventoryManager.ActiveHotbarSlot;
+        if (Money.CoinValue(hand?.Itemstack) > 0)
+        {
+            var key = Book.Slide(this, actor.Name, hand);
+            actor.Toast(key == "toast-tronc-given" ? "info" : "error", key);
+        }
+        else if (player.Entity.Controls.ShiftKey && Book.CanEmpty(player, Pos))
+            player.InventoryManager.OpenInventory(inventory);
+        else if (Money.IsPurse)
+            CgMod.SendTo(sapi, player, Act.TroncPrompt,
+                new PlaceDto { X = Pos.X, Y = Pos.Y, Z = Pos.Z, Dim = Pos.dimension, Amount = actor.Balance });
+        else
+            actor.Toast("info", "toast-tronc-hint");
+        return true;
+    }
+}
