@@ -45,7 +45,12 @@ public sealed class TestWorld : IDisposable
     public CgServer Server => Host.ServerMod<CgMod>().Server;
 
     /// <summary>Runs typed commands; returns the last one's answer.</summary>
-    public string Run(params string[] lines) => lines.Select(Commands.Run).LastOrDefault();
+    public string Run(params string[] lines)
+    {
+        string last = null;
+        foreach (var line in lines) last = Commands.Run(line);
+        return last;
+    }
 
     /// <summary>What the player's open dialogs show.</summary>
     public string Dialogs(string name) => Run("dialogs " + name);

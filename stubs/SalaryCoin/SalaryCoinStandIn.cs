@@ -1,6 +1,8 @@
 // Stand-in for the salarycoin mod (a coin purse answering its event-bus events), a stand-in written for Contrats & Gages.
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
@@ -21,6 +23,7 @@ namespace SalaryCoin
     /// </summary>
     public class SalaryCoinModSystem : ModSystem
     {
+        public const string SaveKey = "salarycoin-standin";
         readonly Dictionary<string, int> balances = new();
         readonly List<PurseEntry> ledger = new();
         ICoreServerAPI sapi;
@@ -36,7 +39,25 @@ namespace SalaryCoin
             server.Event.RegisterEventBusListener(OnBalance, 0.5, "salarycoin:balance");
             server.Event.RegisterEventBusListener(OnDebit, 0.5, "salarycoin:debit");
             server.Event.RegisterEventBusListener(OnCredit, 0.5, "salarycoin:credit");
+            server.Event.SaveGameLoaded += Load;
+            server.Event.GameWorldSave += Save;
             Active = true;
+        }
+
+        // the purses are kept in the savegame, so that a restart keeps them
+        void Load()
+        {
+            byte[] raw = sapi.WorldManager.SaveGame.GetData(SaveKey);
+            if (raw == null || raw.Length == 0) return;
+            var saved = JsonConvert.DeserializeObject<Dictionary<string, int>>(Encoding.UTF8.GetString(raw));
+            lock (balances) foreach (var kv in saved ?? new()) balances[kv.Key] = kv.Value;
+        }
+
+        void Save()
+        {
+            string json;
+            lock (balances) json = JsonConvert.SerializeObject(balances);
+            sapi.WorldManager.SaveGame.StoreData(SaveKey, Encoding.UTF8.GetBytes(json));
         }
 
         public int GetBalance(string uid) { lock (balances) return uid != null && balances.TryGetValue(uid, out int b) ? b : 0; }
