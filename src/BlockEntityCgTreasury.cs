@@ -9,22 +9,24 @@ namespace ContratsGages;
 /// </summary>
 public class BlockEntityCgTreasury : BlockEntityContainer
 {
-    InventoryGeneric inventory;
+    readonly InventoryGeneric inventory = new(16, null, null);
     public string TreasuryName = "";
 
     public override InventoryBase Inventory => inventory;
+    public override string InventoryClassName => "cgtreasury";
 
     TreasuryBook Book => Api?.ModLoader.GetModSystem<CgMod>()?.Server?.Treasury;
+
+    // the inventory exists before Initialize, which the container's base late-initializes
+    public BlockEntityCgTreasury()
+    {
+        inventory.OnInventoryOpened += player => Book?.Opened(this, player);
+        inventory.OnInventoryClosed += player => Book?.Closed(this, player, false);
+    }
 
     public override void Initialize(ICoreAPI api)
     {
         base.Initialize(api);
-        if (inventory == null)
-        {
-            inventory = new InventoryGeneric(16, "cgtreasury-" + TreasuryBook.IdOf(Pos), api);
-            inventory.OnInventoryOpened += player => Book?.Opened(this, player);
-            inventory.OnInventoryClosed += player => Book?.Closed(this, player, false);
-        }
         if (api.Side == EnumAppSide.Server) Book?.Attach(this);
     }
 
@@ -34,7 +36,11 @@ public class BlockEntityCgTreasury : BlockEntityContainer
         MarkDirty(true);
     }
 
-    public override void OnBlockBroken(IPlayer byPlayer = null) => Book?.Detach(this, byPlayer);
+    public override void OnBlockBroken(IPlayer byPlayer = null)
+    {
+        Book?.Detach(this, byPlayer);
+        base.OnBlockBroken(byPlayer);
+    }
 
     public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
     {

@@ -11,19 +11,17 @@ namespace ContratsGages;
 /// </summary>
 public class BlockEntityCgTronc : BlockEntityContainer
 {
-    InventoryGeneric inventory;
+    readonly InventoryGeneric inventory = new(8, null, null);
 
     public override InventoryBase Inventory => inventory;
+    public override string InventoryClassName => "cgtronc";
 
     TreasuryBook Book => Api?.ModLoader.GetModSystem<CgMod>()?.Server?.Treasury;
 
     public static BlockPos PosOf(PlaceDto place) => new BlockPos(place.X, place.Y, place.Z, place.Dim);
 
-    public override void Initialize(ICoreAPI api)
+    public BlockEntityCgTronc()
     {
-        base.Initialize(api);
-        if (inventory != null) return;
-        inventory = new InventoryGeneric(8, "cgtronc-" + TreasuryBook.IdOf(Pos), api);
         inventory.OnInventoryOpened += player => Book?.Opened(this, player);
         inventory.OnInventoryClosed += player => Book?.Closed(this, player, true);
     }

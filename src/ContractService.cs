@@ -990,7 +990,9 @@ namespace ContratsGages
                 foreach (var d in p.Stacks)
                 {
                     var stack = d.Resolve(World);
-                    if (stack != null) actor.Give(stack);
+                    if (Papers.KindOf(stack) == Papers.QuittanceCode)   // la quittance prend la place du contrat
+                        actor.SwapPaper(stack.Attributes.GetInt(Papers.AttrId), stack.Attributes.GetInt(Papers.AttrNo), stack);
+                    else if (stack != null) actor.Give(stack);
                 }
                 if (p.Key.Length > 0) actor.Chat(p.Key, p.Args.Cast<object>().ToArray());
             }

@@ -217,6 +217,7 @@ public class CgClient : IDisposable
             case "tally":
                 Api.World.PlaySoundAt(new AssetLocation("game:sounds/player/chalkdraw" + (1 + Api.World.Rand.Next(3))),
                     Api.World.Player.Entity, null, true, 6, 0.5f);
+                Api.TriggerIngameDiscovery(this, "contratsgages", toast.Text);
                 break;
             default: Api.TriggerIngameDiscovery(this, "contratsgages", toast.Text); break;
         }

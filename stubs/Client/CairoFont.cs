@@ -8,11 +8,11 @@ namespace Vintagestory.API.Client
 
     public class CairoFont
     {
-        public string Fontname = "sans-serif";
+        internal string Fontname = "sans-serif";
         public double UnscaledFontsize = 16;
-        public double[] Color = { 1, 1, 1, 1 };
-        public FontWeight FontWeight = FontWeight.Normal;
-        public FontSlant Slant = FontSlant.Normal;
+        internal double[] Color = { 1, 1, 1, 1 };
+        internal FontWeight FontWeight = FontWeight.Normal;
+        internal FontSlant Slant = FontSlant.Normal;
         public EnumTextOrientation Orientation = EnumTextOrientation.Left;
 
         [ThreadStatic] static Context measure;

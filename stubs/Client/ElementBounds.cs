@@ -13,11 +13,12 @@ namespace Vintagestory.API.Client
     {
         const double ScreenWidth = 1920, ScreenHeight = 1080;
 
-        public ElementBounds ParentBounds;
+        internal ElementBounds ParentBounds;
         internal readonly List<ElementBounds> ChildBounds = new List<ElementBounds>();
-        public EnumDialogArea Alignment;
-        public ElementSizing horizontalSizing, verticalSizing;
-        public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY;
+        internal EnumDialogArea Alignment;
+        internal ElementSizing horizontalSizing, verticalSizing;
+        internal double fixedX, fixedWidth, fixedPaddingX, fixedPaddingY;
+        public double fixedY, fixedHeight;
         double percentWidth = 1, percentHeight = 1;
         double width, height; // inner size, unscaled
 

@@ -11,7 +11,7 @@ namespace Vintagestory.API.Client
     {
         internal readonly ICoreClientAPI api;
         internal readonly string DialogName;
-        public ElementBounds Bounds { get; }
+        internal ElementBounds Bounds { get; }
         /// <summary>Every element in order, with its key (or null) and the clip it was added in (or null).</summary>
         internal readonly List<(GuiElement element, string key, ElementBounds clip)> Elements = new List<(GuiElement, string, ElementBounds)>();
         readonly Stack<ElementBounds> parents = new Stack<ElementBounds>();

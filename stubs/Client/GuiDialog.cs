@@ -28,6 +28,7 @@ namespace Vintagestory.API.Client
         {
             if (!capi.Gui.OpenedGuis.Remove(this)) return false;
             OnGuiClosed();
+            if (UnregisterOnClose) SingleComposer?.Dispose(); // frees its surfaces; drawn again if it is ever needed
             return true;
         }
 

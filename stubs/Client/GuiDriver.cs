@@ -77,18 +77,19 @@ namespace Vintagestory.API.Client
         static bool Inside(ElementBounds outer, ElementBounds inner) =>
             outer.PointInside(inner.renderX + inner.OuterWidth / 2, inner.renderY + inner.OuterHeight / 2);
 
-        /// <summary>Clicks the button (or toggle, or link) showing this text, as the mouse would at its centre;
-        /// "text#2" is the second of that text. False when nothing has the text or it refused the click.</summary>
+        /// <summary>Clicks the button (or toggle, or link) showing this text (exactly, else ignoring case, else the text it
+        /// begins with), as the mouse would at its centre; "text#2" is the second of that text. False when nothing has
+        /// the text or it refused the click.</summary>
         public static bool Click(GuiDialog d, string label)
         {
             GuiComposer c = d.SingleComposer;
             if (c == null) return false;
             int nth = 1;
             Match m = Regex.Match(label, "^(.*)#(\\d+)$");
-            var found = Clickables(c, label).ToList();
+            var found = Matching(c, label);
             if (found.Count == 0 && m.Success)
             {
-                found = Clickables(c, m.Groups[1].Value).ToList();
+                found = Matching(c, m.Groups[1].Value);
                 nth = int.Parse(m.Groups[2].Value);
             }
             if (found.Count < nth) return false;
@@ -96,14 +97,21 @@ namespace Vintagestory.API.Client
             return target is LinkTextComponent link ? link.Trigger() : Press(c.api, (GuiElement)target);
         }
 
-        static IEnumerable<object> Clickables(GuiComposer c, string label)
+        static List<object> Matching(GuiComposer c, string label)
         {
-            foreach (var (e, _) in c.All())
+            var tests = new Func<string, bool>[] { l => l == label, l => l.Equals(label, StringComparison.OrdinalIgnoreCase),
+                l => l.StartsWith(label, StringComparison.OrdinalIgnoreCase) };
+            foreach (Func<string, bool> test in tests)
             {
-                if (Label(e) == label) yield return e;
-                if (e is GuiElementRichtext r)
-                    foreach (LinkTextComponent link in r.Links.Where(l => l.DisplayText == label || l.Href == label)) yield return link;
+                var found = new List<object>();
+                foreach (var (e, _) in c.All())
+                {
+                    if (Label(e) is string text && test(text)) found.Add(e);
+                    if (e is GuiElementRichtext r) found.AddRange(r.Links.Where(l => test(l.DisplayText ?? "") || test(l.Href ?? "")));
+                }
+                if (found.Count > 0) return found;
             }
+            return new List<object>();
         }
 
         static bool Press(ICoreClientAPI api, GuiElement e)
@@ -157,7 +165,7 @@ namespace Vintagestory.API.Client
                     return true;
                 case GuiElementItemSlotGrid grid:
                     int slot = Find(grid.Inventory.Select(s => s?.Itemstack == null ? "" : Stack(s.Itemstack).Split(' ', 2)[1]).ToArray(), value);
-                    if (slot < 0 || grid.CanClickSlot == null) return false;
+                    if (slot < 0 || grid.Inventory[slot]?.Itemstack == null || grid.CanClickSlot == null) return false;
                     grid.CanClickSlot(slot);
                     return true;
                 case null:
@@ -169,12 +177,14 @@ namespace Vintagestory.API.Client
             return false;
         }
 
-        /// <summary>Index of the text among the choices (exactly, then ignoring case), else the text read as an index.</summary>
+        /// <summary>Index of the text among the choices (exactly, then ignoring case), else the text read as an index,
+        /// else the first choice that begins with the text.</summary>
         static int Find(string[] choices, string value)
         {
             int at = Array.IndexOf(choices, value);
             if (at < 0) at = Array.FindIndex(choices, x => string.Equals(x, value, StringComparison.OrdinalIgnoreCase));
             if (at < 0 && int.TryParse(value, out int index) && index >= 0 && index < choices.Length) at = index;
+            if (at < 0 && value.Length > 0) at = Array.FindIndex(choices, x => x.StartsWith(value, StringComparison.OrdinalIgnoreCase));
             return at;
         }
 

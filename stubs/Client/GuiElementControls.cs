@@ -37,7 +37,7 @@ namespace Vintagestory.API.Client
     {
         internal readonly string Text;
         readonly Action<bool> onToggle;
-        public bool On;
+        internal bool On;
 
         public GuiElementToggleButton(ICoreClientAPI capi, string text, CairoFont font, Action<bool> onToggle, ElementBounds bounds) : base(capi, bounds)
         {
@@ -63,7 +63,7 @@ namespace Vintagestory.API.Client
     public class GuiElementSwitch : GuiElementControl
     {
         readonly Action<bool> onToggle;
-        public bool On;
+        internal bool On;
 
         public GuiElementSwitch(ICoreClientAPI capi, Action<bool> onToggle, ElementBounds bounds) : base(capi, bounds) => this.onToggle = onToggle;
 
@@ -86,13 +86,13 @@ namespace Vintagestory.API.Client
         public override void ComposeElements(Context ctx, ImageSurface surface) => Box.Draw(ctx, Bounds, null, On ? "✓" : "", On ? 0.6 : 0.2, enabled);
     }
 
-    public class GuiElementDropDown : GuiElementControl
+    class GuiElementDropDown : GuiElementControl
     {
         internal readonly string[] Values, Names;
         internal int SelectedIndex;
         readonly SelectionChangedDelegate onSelectionChanged;
 
-        public GuiElementDropDown(ICoreClientAPI capi, string[] values, string[] names, int selectedIndex,
+        internal GuiElementDropDown(ICoreClientAPI capi, string[] values, string[] names, int selectedIndex,
             SelectionChangedDelegate onSelectionChanged, ElementBounds bounds, CairoFont font) : base(capi, bounds)
         {
             Values = values;

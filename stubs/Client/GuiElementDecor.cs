@@ -5,7 +5,7 @@ using Cairo;
 
 namespace Vintagestory.API.Client
 {
-    public class GuiElementDialogBackground : GuiElement
+    class GuiElementDialogBackground : GuiElement
     {
         readonly float alpha;
 
@@ -22,7 +22,7 @@ namespace Vintagestory.API.Client
     }
 
     /// <summary>The title bar; its right end is the close button "×".</summary>
-    public class GuiElementDialogTitleBar : GuiElement
+    class GuiElementDialogTitleBar : GuiElement
     {
         internal readonly string Text;
         readonly Action onClose;
@@ -54,7 +54,7 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public class GuiElementInset : GuiElement
+    class GuiElementInset : GuiElement
     {
         readonly float brightness;
 
@@ -97,7 +97,7 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public class GuiElementCustomDraw : GuiElement
+    class GuiElementCustomDraw : GuiElement
     {
         readonly DrawDelegateWithBounds onDraw;
 

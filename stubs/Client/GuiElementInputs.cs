@@ -11,14 +11,14 @@ namespace Vintagestory.API.Client
         internal string Placeholder = "";
         int maxLength;
         int caret;
-        public Action<string> OnTextChanged;
+        readonly Action<string> onTextChanged;
         /// <summary>Called with the caret's position (scaled) inside the element when it moves.</summary>
         public Action<double, double> OnCursorMoved;
 
         protected GuiElementEditableTextBase(ICoreClientAPI capi, ElementBounds bounds, Action<string> onTextChanged, CairoFont font)
             : base(capi, bounds)
         {
-            OnTextChanged = onTextChanged;
+            this.onTextChanged = onTextChanged;
             Font = font ?? CairoFont.TextInput();
         }
 
@@ -50,7 +50,7 @@ namespace Vintagestory.API.Client
 
         internal virtual void Changed()
         {
-            OnTextChanged?.Invoke(value);
+            onTextChanged?.Invoke(value);
             CursorMoved();
         }
 

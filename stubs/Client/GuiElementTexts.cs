@@ -95,7 +95,7 @@ namespace Vintagestory.API.Client
     }
 
     /// <summary>A tooltip shown while the pointer is over its bounds; nothing is drawn on the dialog.</summary>
-    public class GuiElementHoverText : GuiElement
+    class GuiElementHoverText : GuiElement
     {
         internal readonly string Text;
 

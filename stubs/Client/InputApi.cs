@@ -15,8 +15,8 @@ namespace Vintagestory.API.Client
     public class InputApi : IInputAPI
     {
         readonly ICoreClientAPI capi;
-        public int MouseX { get; set; }
-        public int MouseY { get; set; }
+        public int MouseX { get; internal set; }
+        public int MouseY { get; internal set; }
         public event OnEntityAction InWorldAction;
 
         public InputApi(ICoreClientAPI capi) => this.capi = capi;

@@ -22,14 +22,14 @@ namespace Vintagestory.API.Client
 
     public class MouseWheelEventArgs
     {
-        public int delta;
-        public bool IsHandled;
+        internal int delta;
+        internal bool IsHandled;
     }
 
     public class KeyEvent
     {
         public int KeyCode;
         public char KeyChar;
-        public bool Handled;
+        internal bool Handled;
     }
 }

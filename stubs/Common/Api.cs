@@ -143,6 +143,19 @@ namespace Vintagestory.API.Common
     {
         public abstract InventoryBase Inventory { get; }
         public virtual string InventoryClassName => "container";
+
+        /// <summary>As the game's: the inventory, made with the block entity, gets its id and api here.</summary>
+        public override void Initialize(ICoreAPI api)
+        {
+            base.Initialize(api);
+            Inventory.LateInitialize(InventoryClassName + "-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
+        }
+
+        /// <summary>As the game's: a broken container drops what it holds.</summary>
+        public override void OnBlockBroken(IPlayer byPlayer = null)
+        {
+            if (Api.Side == EnumAppSide.Server) Inventory.DropAll(Pos.ToVec3d().Add(0.5, 0.5, 0.5));
+        }
     }
 }
 

@@ -54,6 +54,8 @@ namespace Vintagestory.API.Common
     {
         public ICommandArgumentParser OptionalWord(string argName)
             => new ArgParser(argName, false, w => (true, w));
+        public ICommandArgumentParser Word(string argName)
+            => new ArgParser(argName, true, w => (true, w));
         public ICommandArgumentParser Int(string argName)
             => new ArgParser(argName, true, w => int.TryParse(w, out var i) ? (true, i) : (false, null));
         public ICommandArgumentParser OptionalInt(string argName, int defaultValue = 0)

@@ -43,16 +43,11 @@ namespace Vintagestory.API.Datastructures
     {
         IAttribute this[string key] { get; set; }
         int Count { get; }
-        bool HasAttribute(string key);
         void RemoveAttribute(string key);
         string GetString(string key, string defaultValue = null);
         void SetString(string key, string value);
         int GetInt(string key, int defaultValue = 0);
         void SetInt(string key, int value);
-        long GetLong(string key, long defaultValue = 0);
-        void SetLong(string key, long value);
-        double GetDouble(string key, double defaultValue = 0);
-        void SetDouble(string key, double value);
         bool GetBool(string key, bool defaultValue = false);
         void SetBool(string key, bool value);
         ITreeAttribute GetTreeAttribute(string key);
@@ -69,7 +64,6 @@ namespace Vintagestory.API.Datastructures
             set { if (value == null) attributes.Remove(key); else attributes[key] = value; }
         }
         public int Count => attributes.Count;
-        public bool HasAttribute(string key) => attributes.ContainsKey(key);
         public void RemoveAttribute(string key) => attributes.Remove(key);
 
         T Scalar<T>(string key, T def) => attributes.TryGetValue(key, out var a) && a.GetValue() is T v ? v : def;
@@ -78,10 +72,6 @@ namespace Vintagestory.API.Datastructures
         public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
         public int GetInt(string key, int defaultValue = 0) => Scalar(key, defaultValue);
         public void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
-        public long GetLong(string key, long defaultValue = 0) => Scalar(key, defaultValue);
-        public void SetLong(string key, long value) => attributes[key] = new LongAttribute(value);
-        public double GetDouble(string key, double defaultValue = 0) => Scalar(key, defaultValue);
-        public void SetDouble(string key, double value) => attributes[key] = new DoubleAttribute(value);
         public bool GetBool(string key, bool defaultValue = false) => Scalar(key, defaultValue);
         public void SetBool(string key, bool value) => attributes[key] = new BoolAttribute(value);
         public ITreeAttribute GetTreeAttribute(string key) => this[key] as ITreeAttribute;
@@ -175,7 +165,5 @@ namespace Vintagestory.API.Datastructures
         public JToken Token => token;
         public bool IsTrue(string key) => (token as JObject)?[key] is JValue v && (v.Type == JTokenType.Boolean ? (bool)v : string.Equals(v.ToString(), "true", StringComparison.OrdinalIgnoreCase));
         public string AsString(string def = null) => token is JValue v ? v.ToString() : def;
-        public int AsInt(int def = 0) => token is JValue v && int.TryParse(v.ToString(), out var i) ? i : def;
-        public bool AsBool(bool def = false) => token is JValue v && bool.TryParse(v.ToString(), out var b) ? b : def;
     }
 }

@@ -112,5 +112,21 @@ namespace Vintagestory.GameContent
     public class WorldMapManager : ModSystem
     {
         public List<MapLayer> MapLayers = new List<MapLayer> { new WaypointMapLayer() };
+
+        /// <summary>`/waypoint addati ICON X Y Z PINNED COLOR TITLE`, X and Z counted from the spawn, as the game's map shows them.</summary>
+        public override void StartServerSide(Vintagestory.API.Server.ICoreServerAPI api)
+        {
+            var p = api.ChatCommands.Parsers;
+            api.ChatCommands.Create("waypoint").BeginSubCommand("addati")
+                .WithArgs(p.Word("icon"), p.Int("x"), p.Int("y"), p.Int("z"), p.Word("pinned"), p.Word("color"), p.Word("title"))
+                .HandleWith(args =>
+                {
+                    var spawn = api.World.DefaultSpawnPosition;
+                    var wp = new Waypoint { Icon = (string)args[0], Title = (string)args[6], OwningPlayerUid = args.Caller.Player?.PlayerUID ?? "",
+                        Position = new Vec3d(spawn.X + (int)args[1], (int)args[2], spawn.Z + (int)args[3]) };
+                    MapLayers.OfType<WaypointMapLayer>().First().Waypoints.Add(wp);
+                    return TextCommandResult.Success("Waypoint " + wp.Title + " added");
+                });
+        }
     }
 }

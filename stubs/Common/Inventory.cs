@@ -79,7 +79,7 @@ namespace Vintagestory.API.Common
     public abstract class InventoryBase : IInventory
     {
         protected ICoreAPI Api;
-        public string InventoryID { get; }
+        public string InventoryID { get; private set; }
         public event Action<int> SlotModified;
         public event Action<IPlayer> OnInventoryOpened, OnInventoryClosed;
 
@@ -90,6 +90,18 @@ namespace Vintagestory.API.Common
         {
             InventoryID = inventoryID;
             Api = api;
+        }
+
+        public void LateInitialize(string inventoryID, ICoreAPI api)
+        {
+            InventoryID = inventoryID;
+            Api = api;
+        }
+
+        public void DropAll(MathTools.Vec3d pos)
+        {
+            foreach (var slot in this)
+                if (!slot.Empty) Api.World.SpawnItemEntity(slot.TakeOut(slot.StackSize), pos);
         }
 
         public abstract int Count { get; }

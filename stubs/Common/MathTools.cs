@@ -15,8 +15,6 @@ namespace Vintagestory.API.MathTools
 
         public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
-        public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
-        public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public double DistanceTo(BlockPos o) => Math.Sqrt((double)(X - o.X) * (X - o.X) + (double)(Y - o.Y) * (Y - o.Y) + (double)(Z - o.Z) * (Z - o.Z));
 
@@ -35,9 +33,7 @@ namespace Vintagestory.API.MathTools
 
         public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
         public Vec3d Add(Vec3d v) => Add(v.X, v.Y, v.Z);
-        public Vec3d Clone() => new Vec3d(X, Y, Z);
         public double DistanceTo(Vec3d v) => Math.Sqrt((X - v.X) * (X - v.X) + (Y - v.Y) * (Y - v.Y) + (Z - v.Z) * (Z - v.Z));
-        public double HorizontalSquareDistanceTo(double x, double z) => (X - x) * (X - x) + (Z - z) * (Z - z);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
         public override string ToString() => X + ", " + Y + ", " + Z;
     }

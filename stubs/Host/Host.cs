@@ -179,6 +179,8 @@ namespace Vintagestory.API.Host
             if (data == null || data.State != EnumClientState.Playing) return;
             data.State = EnumClientState.Offline;
             Server.Events.FireDisconnect(Server.PlayerView(data.Uid));
+            var view = Server.PlayerView(data.Uid);   // the game closes what the player had open
+            foreach (var inv in view.Opened.Values.ToList()) view.CloseInventory(inv);
             if (clients.Remove(data.Uid, out var capi)) foreach (var m in capi.Mods) m.Dispose();
             Pump();
         }

@@ -5,6 +5,8 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using NoticeBoard;
+using NoticeBoard.Database;
+using NoticeBoard.Extensions;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -15,7 +17,7 @@ namespace Vintagestory.API.Host
     public class HostCommands(Host host)
     {
         public const string Help = "join NAME [staff] | leave NAME | give NAME CODE [N] | hold NAME CODE [N] | lefthand NAME CODE | at NAME X Y Z | "
-            + "sneak NAME on|off | board X Y Z [NAME] | place CODE X Y Z | break X Y Z | claim OWNER X1 Y1 Z1 X2 Y2 Z2 | use NAME | "
+            + "sneak NAME on|off | board X Y Z [NAME] | discord X Y Z on|off | papers X Y Z | unpin X Y Z N | place CODE X Y Z | break X Y Z | unload|load X Y Z | claim OWNER X1 Y1 Z1 X2 Y2 Z2 | use NAME | "
             + "useblock NAME X Y Z | put NAME CODE N | take NAME CODE N | close NAME | dialogs NAME | click NAME LABEL | type NAME KEY TEXT | "
             + "choose NAME KEY VALUE | escrow NAME CODE N | link NAME URL | kill NAME ENTITYCODE | hours N | realhours N | "
             + "chat NAME|console /CMD | inv NAME | purse NAME [N] | save | restart | png NAME FILE | quit";
@@ -51,8 +53,13 @@ namespace Vintagestory.API.Host
                 "at" => Do(() => Server(w[1]).Entity.Pos.SetPos(double.Parse(w[2], CultureInfo.InvariantCulture), double.Parse(w[3], CultureInfo.InvariantCulture), double.Parse(w[4], CultureInfo.InvariantCulture))),
                 "sneak" => Do(() => Server(w[1]).Entity.Controls.ShiftKey = w[2] == "on"),
                 "board" => Say("board " + NoticeBoardModSystem.CreateBoard(host.Server, Pos(w, 1), "", w.Length > 4 ? Rest(4) : "Notice Board").BoardId),
+                "discord" => Say(new SQLiteHandler().SetEnableDiscord(new SQLiteHandler().GetBoardByPos(NoticeBoard.Utils.PositionHelper.ToPosString(Pos(w, 1)))?.BoardId, w[4] == "on") ? "ok" : "no board there"),
                 "place" => Do(() => host.Place(w[1], Pos(w, 2))),
                 "break" => Do(() => host.Break(Pos(w, 1))),
+                "unload" => Do(() => host.State.Unloaded.Add(Pos(w, 1))),
+                "load" => Do(() => { if (host.State.Unloaded.Remove(Pos(w, 1))) host.Server.ServerWorld.GetBlockEntity(Pos(w, 1))?.Initialize(host.Server); }),
+                "papers" => Say(Papers(Pos(w, 1))),
+                "unpin" => Say(host.Server.GetNoticeBoardEntity(Pos(w, 1))?.TakeDown(Int(w[4])) == true ? "taken down" : "no such paper"),
                 "claim" => Do(() => host.State.Claims.All.Add(new LandClaim { OwnedByPlayerUid = Server(w[1]).PlayerUID, Start = Pos(w, 2), End = Pos(w, 5) })),
                 "use" => Use(w[1]),
                 "useblock" => UseBlock(w[1], Pos(w, 2)),
@@ -181,6 +188,16 @@ namespace Vintagestory.API.Host
             return "ok";
         }
 
+        /// <summary>The papers a board shows, oldest first: signature, edits and text without markup.</summary>
+        string Papers(BlockPos pos)
+        {
+            var be = host.Server.GetNoticeBoardEntity(pos);
+            if (be == null) return "no board there";
+            var lines = be.Papers.Select((m, i) => (i + 1) + ". " + new NoticeBoard.Database.SQLiteHandler().SignatureOf(m) + ", " + m.Edits + " edit(s): "
+                + System.Text.RegularExpressions.Regex.Replace(m.Text.Replace("<br>", " | "), "<[^>]*>", ""));
+            return string.Join("\n", lines) is { Length: > 0 } s ? s : "(no paper)";
+        }
+
         string Inventory(string name)
         {
             var p = Server(name);
@@ -204,7 +221,9 @@ namespace Vintagestory.API.Host
             if (coin == null || !coin.Active) return "salarycoin is not enabled";
             var uid = Server(name).PlayerUID;
             if (set != null) coin.SetBalance(uid, set.Value);
-            return name + " holds " + coin.GetBalance(uid);
+            // the purse screen: the balance, then the lines other mods add (key TAB args)
+            return string.Join("\n", coin.Summary(uid).Select(l => l.Split('\t')).Prepend(new[] { "", name + " holds " + coin.GetBalance(uid) })
+                .Select(l => l[0].Length == 0 ? l[1] : Config.Lang.Get(l[0], l[1..])));
         }
     }
 }

@@ -28,6 +28,15 @@ namespace NoticeBoard.BlockType
             Papers = new SQLiteHandler().GetAllMessages(uniqueID);
             RefreshCount++;
         }
+
+        /// <summary>A player takes the n-th paper (1 = oldest) off the board; false when there is none.</summary>
+        public bool TakeDown(int n)
+        {
+            var papers = new SQLiteHandler().GetAllMessages(uniqueID);
+            bool done = n >= 1 && n <= papers.Count && new SQLiteHandler().DeleteMessage(papers[n - 1].Id, uniqueID);
+            RefreshPaperVisuals();
+            return done;
+        }
     }
 }
 

@@ -174,6 +174,7 @@ namespace NoticeBoard.Database
         {
             if (uid == null || !s.Players.TryGetValue(uid, out var row)) return false;
             row.DisplayName = displayName ?? "";
+            Vintagestory.API.Host.Host.Print?.Invoke("[NoticeBoard] " + (row.Account ?? uid) + " signs as " + row.DisplayName);
             return true;
         }, false);
 
