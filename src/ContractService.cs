@@ -900,6 +900,7 @@ namespace ContratsGages
         /// <summary>Décharger le registre des contrats clos depuis trop longtemps.</summary>
         public void Purge()
         {
+            if (cfg.PurgeClosedAfterDays <= 0) return;   // 0 n'efface jamais
             double limit = Now - GameDate.DaysToHours(World.Calendar, cfg.PurgeClosedAfterDays);
             long realLimit = Term.RealNow - (long)cfg.PurgeClosedAfterDays * 86400;
             bool real = cfg.RealClock;

@@ -55,7 +55,7 @@ public class TermsRegistryTests
     public void GameClock_FulfilledBountySettledAtExpiry_FreePlaceRefunded()
     {
         using var w = Posted(cfg => cfg.DeadlineClock = "game", 2, true, "Bob");
-        w.Run("kill Bob game:wolf-male", "realhours 400");
+        w.Run("kill Bob game:wolf-eurasian-adult-male", "realhours 400");
         Assert.False(C(w).Due);                                  // the real clock does not count here
         w.Run("hours 169");
         Assert.True(C(w).Due);
@@ -81,17 +81,18 @@ public class TermsRegistryTests
     }
 
     [Theory]
-    [InlineData("real")]
-    [InlineData("game")]
-    public void ClosedContracts_ArePurgedAfterTheirDays_UnderEitherClock(string clock)
+    [InlineData("real", 2)]
+    [InlineData("game", 2)]
+    [InlineData("real", 0)]
+    public void ClosedContracts_ArePurgedAfterTheirDays_UnderEitherClock_NeverWithZero(string clock, int days)
     {
-        using var w = Posted(cfg => { cfg.DeadlineClock = clock; cfg.PurgeClosedAfterDays = 2; }, 1, false);
+        using var w = Posted(cfg => { cfg.DeadlineClock = clock; cfg.PurgeClosedAfterDays = days; }, 1, false);
         Post(w, 1);                                              // n° 2 stays open
         w.Run("chat console /contrat annuler 1");
         w.Run(clock == "real" ? "realhours 47" : "hours 40", "hours 5");
         Assert.NotNull(C(w));
         w.Run(clock == "real" ? "realhours 2" : "hours 10", "hours 5");
-        Assert.Null(C(w));
+        Assert.Equal(days == 0, C(w) != null);
         Assert.NotNull(C(w, 2));
     }
 

@@ -99,7 +99,7 @@ public class TreasuryCurrencyTests
     public void PayingFromBags_GivesChange()
     {
         using var w = new TestWorld(cfg => cfg.Currency = [new() { Code = "game:ingot-iron", Value = 10 }, new() { Code = "game:ingot-copper", Value = 1 }]);
-        w.WithBoard().Run("hold Ann contratsgages:formulaire", "give Ann game:ingot-iron 2", "give Ann game:ingot-copper 1", "use Ann",
+        w.WithBoard().Run("give Ann game:ingot-iron 2", "give Ann game:ingot-copper 1", "use Ann",
             "type Ann title Help", "type Ann search fire", "choose Ann results Firewood", "type Ann coins 13", "click Ann Seal and post");
         var bags = w.Run("inv Ann");
         Assert.Contains("8x game:ingot-copper", bags);                    // 21 paid for 13
@@ -114,7 +114,7 @@ public class TreasuryCurrencyTests
             "type Ann lots 2", "click Ann Seal and post", "link Bob contrat://voir/1", "click Bob Take a place");
         Assert.Contains("Pledged on open contracts: 12 coins", w.Run("purse Ann"));
         Assert.Contains("Contracts under way: 1", w.Run("purse Bob"));
-        w.Run("kill Bob game:wolf-male");
+        w.Run("kill Bob game:wolf-eurasian-adult-male");
         Assert.Contains("Fulfilled, awaiting settlement: 1 contract(s), 6 coins", w.Run("purse Bob"));
     }
 
@@ -141,6 +141,19 @@ public class TreasuryCurrencyTests
 
         w.Host.State.BlockEntities.Remove(Chest);                           // the area loaded, the block gone
         Assert.False(w.Server.Treasury.Deliver(c, 5, new List<StackData>(), out _));
+        Assert.Empty(w.Server.Service.Reg.Treasuries);
+    }
+
+    [Fact]
+    public void Break_DropsTheContentsAndWhatWasPending_AndTheChestIsForgotten()
+    {
+        using var w = new TestWorld();
+        w.Run("place contratsgages:treasury 1 110 1");
+        var gears = new ItemStack(w.Host.Server.ServerWorld.GetItem(new AssetLocation("game:gear-rusty")), 7);
+        Inv(w, Chest)[0].Itemstack = gears.Clone();
+        Info(w).Pending.Add(StackData.From(gears));
+        w.Run("break 1 110 1");
+        Assert.Equal(14, w.Host.State.Dropped.Sum(d => d.Stack.StackSize));
         Assert.Empty(w.Server.Service.Reg.Treasuries);
     }
 
