@@ -66,31 +66,20 @@ namespace ContratsGages
             string url = job.Webhook + (job.Webhook.Contains('?') ? "&" : "?") + "wait=" + (job.Sent != null ? "true" : "false")
                        + (thread.Length > 0 ? "&thread_id=" + Uri.EscapeDataString(thread) : "");
 
-            for (int attempt = 1; ; attempt++)
+            using var content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
+            using var res = http.PostAsync(url, content, stop.Token).GetAwaiter().GetResult();
+            string answer = res.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            if (!res.IsSuccessStatusCode)
             {
-                using var content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
-                using var res = http.PostAsync(url, content, stop.Token).GetAwaiter().GetResult();
-                string answer = res.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                if ((int)res.StatusCode == 429 && attempt < 4)
-                {
-                    // Trop vite : Discord dit combien attendre.
-                    double wait = (double?)JObject.Parse(answer)["retry_after"] ?? 1;
-                    stop.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(Math.Clamp(wait, 0.05, 30)));
-                    continue;
-                }
-                if (!res.IsSuccessStatusCode)
-                {
-                    log.Warning("[ContratsGages] Discord webhook answered {0}: {1}", (int)res.StatusCode, Cut(answer, 200));
-                    return;
-                }
-                if (job.Sent == null) return;
-                var reply = JObject.Parse(answer);
-                job.MessageId = (string)reply["id"] ?? "";
-                job.ChannelId = (string)reply["channel_id"] ?? "";
-                string message = job.MessageId, channel = job.ChannelId;
-                toGame(() => job.Sent(message, channel));
+                log.Warning("[ContratsGages] Discord webhook answered {0}: {1}", (int)res.StatusCode, Cut(answer, 200));
                 return;
             }
+            if (job.Sent == null) return;
+            var reply = JObject.Parse(answer);
+            job.MessageId = (string)reply["id"] ?? "";
+            job.ChannelId = (string)reply["channel_id"] ?? "";
+            string message = job.MessageId, channel = job.ChannelId;
+            toGame(() => job.Sent(message, channel));
         }
 
         static string Cut(string text, int max) => text.Length <= max ? text : text[..(max - 1)] + "…";

@@ -18,11 +18,9 @@ namespace DiscordStandIn
         public string Method = "", Url = "", WebhookId = "", Token = "";
         public Dictionary<string, string> Query = new();
         public string RawBody = "";
-        /// <summary>The JSON body (or the payload_json part of a multipart body); null when absent or invalid.</summary>
+        /// <summary>The JSON body; null when absent or invalid.</summary>
         public JObject Body;
-        /// <summary>File names of a multipart body's file parts.</summary>
-        public List<string> Files = new();
-        /// <summary>The message created (POST) or targeted (PATCH/DELETE).</summary>
+        /// <summary>The message created.</summary>
         public string MessageId = "";
         /// <summary>Where the message went: a thread id when it went into a thread (opened or given), else "".</summary>
         public string ThreadId = "";
@@ -32,15 +30,12 @@ namespace DiscordStandIn
 
         public string Content => Body?["content"]?.ToString() ?? "";
         public string ThreadName => Body?["thread_name"]?.ToString() ?? "";
-        public string Username => Body?["username"]?.ToString() ?? "";
-        public JArray Embeds => Body?["embeds"] as JArray;
     }
 
     /// <summary>
     /// Answers POST /webhooks/{id}/{token} as Discord does: 204, or with ?wait=true a JSON body with the new
     /// message id and its channel_id. A body with thread_name opens a thread (forum post) whose id is that
-    /// channel_id; ?thread_id=X posts into thread X (404 when unknown). PATCH and DELETE on
-    /// /webhooks/{id}/{token}/messages/{message} edit and delete. Every request is kept in <see cref="Posts"/>;
+    /// channel_id; ?thread_id=X posts into thread X (404 when unknown). Every request is kept in <see cref="Posts"/>;
     /// nothing is printed (see <see cref="Received"/>).
     /// </summary>
     public sealed class WebhookListener : IDisposable
@@ -50,8 +45,6 @@ namespace DiscordStandIn
         readonly Dictionary<string, string> hookIds = new();      // name → webhook id
         readonly Dictionary<string, string> hookChannels = new(); // webhook id → channel id
         readonly HashSet<string> threads = new();
-        readonly Dictionary<string, string> messages = new();     // message id → channel id
-        readonly Queue<int> failures = new();
         long nextId = 1_200_000_000_000_000_001;
         HttpListener http;
         Task loop;
@@ -65,9 +58,6 @@ namespace DiscordStandIn
         /// <summary>Every request received so far, oldest first.</summary>
         public List<WebhookPost> Posts { get { lock (gate) return posts.ToList(); } }
         public void Clear() { lock (gate) posts.Clear(); }
-
-        /// <summary>The next count requests are answered with this status (429 carries retry_after 0.1 s).</summary>
-        public void FailNext(int status, int count = 1) { lock (gate) for (int i = 0; i < count; i++) failures.Enqueue(status); }
 
         /// <summary>A webhook URL for that name (the same one each time).</summary>
         public string Url(string name)
@@ -135,23 +125,17 @@ namespace DiscordStandIn
             {
                 bool hook = seg.Length >= 3 && seg[0] == "webhooks";
                 if (hook) { post.WebhookId = seg[1]; post.Token = seg[2]; }
-                ParseBody(post, raw, req.ContentType ?? "");
+                try { post.Body = raw.Trim().Length == 0 ? null : JToken.Parse(raw) as JObject; } catch (JsonException) { }
                 post.Query.TryGetValue("thread_id", out string threadId);
                 bool wait = post.Query.TryGetValue("wait", out string w) && w == "true";
-                if (failures.Count > 0)
-                {
-                    status = failures.Dequeue();
-                    reply = status == 429 ? new { message = "You are being rate limited.", retry_after = 0.1, global = false }
-                                          : new { message = status + ": stand-in failure", code = 0 };
-                }
-                else if (!hook) { status = 404; reply = new { message = "404: Not Found", code = 0 }; }
+                if (!hook) { status = 404; reply = new { message = "404: Not Found", code = 0 }; }
                 else if (!string.IsNullOrEmpty(threadId) && !threads.Contains(threadId))
                 { status = 404; reply = new { message = "Unknown Channel", code = 10003 }; }
                 else if (seg.Length == 3 && post.Method == "POST")
                 {
-                    if (post.Body == null && post.Files.Count == 0 && raw.Trim().Length > 0)
+                    if (post.Body == null && raw.Trim().Length > 0)
                     { status = 400; reply = new { message = "The request body contains invalid JSON.", code = 50109 }; }
-                    else if (post.Content.Length == 0 && (post.Embeds == null || post.Embeds.Count == 0) && post.Files.Count == 0)
+                    else if (post.Content.Length == 0)
                     { status = 400; reply = new { message = "Cannot send an empty message", code = 50006 }; }
                     else
                     {
@@ -159,23 +143,8 @@ namespace DiscordStandIn
                         post.ThreadId = threadId ?? "";
                         post.ChannelId = post.ThreadId.Length > 0 ? post.ThreadId : HookChannel(post.WebhookId);
                         post.MessageId = NewId();
-                        messages[post.MessageId] = post.ChannelId;
                         status = wait ? 200 : 204;
                         if (wait) reply = new { id = post.MessageId, channel_id = post.ChannelId, content = post.Content };
-                    }
-                }
-                else if (seg.Length == 5 && seg[3] == "messages" && (post.Method == "PATCH" || post.Method == "DELETE" || post.Method == "GET"))
-                {
-                    post.MessageId = seg[4];
-                    if (!messages.TryGetValue(post.MessageId, out string channel)
-                        || (!string.IsNullOrEmpty(threadId) && channel != threadId))
-                    { status = 404; reply = new { message = "Unknown Message", code = 10008 }; }
-                    else
-                    {
-                        post.ChannelId = channel;
-                        post.ThreadId = threads.Contains(channel) ? channel : "";
-                        if (post.Method == "DELETE") { messages.Remove(post.MessageId); status = 204; }
-                        else { status = 200; reply = new { id = post.MessageId, channel_id = channel }; }
                     }
                 }
                 else { status = 405; reply = new { message = "405: Method Not Allowed", code = 0 }; }
@@ -185,7 +154,6 @@ namespace DiscordStandIn
 
             HttpListenerResponse res = ctx.Response;
             res.StatusCode = status;
-            if (status == 429) { res.AddHeader("Retry-After", "1"); res.AddHeader("X-RateLimit-Reset-After", "0.1"); }
             if (reply != null && status != 204)
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply));
@@ -203,27 +171,5 @@ namespace DiscordStandIn
             return channel;
         }
 
-        static void ParseBody(WebhookPost post, string raw, string contentType)
-        {
-            string json = raw;
-            int b = contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
-            if (contentType.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) && b >= 0)
-            {
-                json = null;
-                string boundary = "--" + contentType.Substring(b + 9).Trim().Trim('"');
-                foreach (string part in raw.Split(boundary))
-                {
-                    int split = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                    if (split < 0) continue;
-                    string head = part.Substring(0, split), body = part.Substring(split + 4);
-                    if (body.EndsWith("\r\n")) body = body.Substring(0, body.Length - 2);
-                    int f = head.IndexOf("filename=", StringComparison.OrdinalIgnoreCase);
-                    if (f >= 0) post.Files.Add(head.Substring(f + 9).Split(';', '\r', '\n')[0].Trim().Trim('"'));
-                    else if (System.Text.RegularExpressions.Regex.IsMatch(head, "[; ]name=\"?payload_json\"?(;|\\s|$)")) json = body;
-                }
-            }
-            if (string.IsNullOrWhiteSpace(json)) return;
-            try { post.Body = JToken.Parse(json) as JObject; } catch (JsonException) { }
-        }
     }
 }
