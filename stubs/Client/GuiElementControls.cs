@@ -203,7 +203,6 @@ namespace Vintagestory.API.Client
     public class GuiElementItemSlotGrid : GuiElement
     {
         internal readonly IInventory Inventory;
-        readonly Action<object> sendPacket;
         readonly int columns;
         internal int Highlighted = -1;
         public Func<int, bool> CanClickSlot;
@@ -212,7 +211,6 @@ namespace Vintagestory.API.Client
             : base(capi, bounds)
         {
             Inventory = inventory;
-            this.sendPacket = sendPacket;
             this.columns = Math.Max(1, columns);
             Font = CairoFont.WhiteDetailText().WithOrientation(EnumTextOrientation.Right);
         }

@@ -296,6 +296,7 @@ namespace Vintagestory.API.Host
         public IInputAPI Input { get; }
         public IRenderAPI Render { get; }
         public IClientNetworkChannel GetChannel(string channelName) => Channel(channelName);
+        /// <summary>Slot grids send no packets here: the host moves stacks into the server's inventory itself (escrow, put, take).</summary>
         public void SendPacketClient(object packet) { }
 
         void Show(string kind, string text)
