@@ -1,5 +1,7 @@
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace ContratsGages;
 
@@ -7,7 +9,7 @@ namespace ContratsGages;
 /// The Crown's treasury chest: known to the books as soon as it stands, its name kept with it; what players
 /// put in or take out is written in the ledger. Staff name it by sneaking as they open it.
 /// </summary>
-public class BlockEntityCgTreasury : BlockEntityContainer
+public class BlockEntityCgTreasury : BlockEntityOpenableContainer
 {
     readonly InventoryGeneric inventory = new(16, null, null);
     public string TreasuryName = "";
@@ -52,6 +54,15 @@ public class BlockEntityCgTreasury : BlockEntityContainer
             return true;
         }
         player.InventoryManager.OpenInventory(inventory);
+        ((ICoreServerAPI)Api).Network.SendBlockEntityPacket(player, Pos, (int)EnumBlockContainerPacketId.OpenInventory);
         return true;
+    }
+
+    // On the client: the server has opened the chest for this player, who is shown what it holds.
+    public override void OnReceivedServerPacket(int packetid, byte[] data)
+    {
+        if (packetid != (int)EnumBlockContainerPacketId.OpenInventory || invDialog?.IsOpened() == true) return;
+        invDialog = new GuiDialogBlockEntityInventory(L.Get("block-treasury"), inventory, Pos, 4, (ICoreClientAPI)Api);
+        invDialog.TryOpen();
     }
 }

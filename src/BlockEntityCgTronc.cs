@@ -1,6 +1,8 @@
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace ContratsGages;
 
@@ -9,7 +11,7 @@ namespace ContratsGages;
 /// much to give from the purse. Only whom the books allow (staff, or build rights on its claim) opens it,
 /// by sneaking, to empty it; that is logged.
 /// </summary>
-public class BlockEntityCgTronc : BlockEntityContainer
+public class BlockEntityCgTronc : BlockEntityOpenableContainer
 {
     readonly InventoryGeneric inventory = new(8, null, null);
 
@@ -38,12 +40,23 @@ public class BlockEntityCgTronc : BlockEntityContainer
             actor.Toast(key == "toast-tronc-given" ? "info" : "error", key);
         }
         else if (player.Entity.Controls.ShiftKey && Book.CanEmpty(player, Pos))
+        {
             player.InventoryManager.OpenInventory(inventory);
+            sapi.Network.SendBlockEntityPacket(player, Pos, (int)EnumBlockContainerPacketId.OpenInventory);
+        }
         else if (Money.IsPurse)
             CgMod.SendTo(sapi, player, Act.TroncPrompt,
                 new PlaceDto { X = Pos.X, Y = Pos.Y, Z = Pos.Z, Dim = Pos.dimension, Amount = actor.Balance });
         else
             actor.Toast("info", "toast-tronc-hint");
         return true;
+    }
+
+    // On the client: the server has opened the box for this player, who is shown what it holds.
+    public override void OnReceivedServerPacket(int packetid, byte[] data)
+    {
+        if (packetid != (int)EnumBlockContainerPacketId.OpenInventory || invDialog?.IsOpened() == true) return;
+        invDialog = new GuiDialogBlockEntityInventory(L.Get("block-tronc"), inventory, Pos, 4, (ICoreClientAPI)Api);
+        invDialog.TryOpen();
     }
 }

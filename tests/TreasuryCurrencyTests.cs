@@ -49,6 +49,7 @@ public class TreasuryCurrencyTests
         Assert.Contains("24 × Rusty gear and 4 items returned to Coffre du Roi from contract n° 0001.", ledger);
         Assert.Contains("Ann pledged 24 × Rusty gear and 4 items from Coffre du Roi on contract n° 0001.", ledger);
         Assert.Contains("Ann renamed the treasury La Couronne to Coffre du Roi.", ledger);
+        Assert.Contains("Ann put 16 × Rusty gear into Coffre du Roi.", ledger);          // written when her chest dialog closed
     }
 
     [Fact]
@@ -88,9 +89,13 @@ public class TreasuryCurrencyTests
         w.Run("join Cid", "at Cid 3 110 0", "place contratsgages:tronc 3 110 1", "hold Cid game:gear-rusty 7",
             "useblock Cid 3 110 1", "sneak Cid on", "useblock Cid 3 110 1");
         Assert.DoesNotContain("open cgtronc", w.Run("inv Cid"));
+        Assert.Equal("(no dialog)", w.Dialogs("Cid"));
         Assert.True(w.Said("Hold coins in your hand to slip them into the box."));
 
-        w.Run("claim Cid 0 100 0 10 120 10", "useblock Cid 3 110 1", "take Cid game:gear-rusty 7", "close Cid");
+        w.Run("claim Cid 0 100 0 10 120 10", "useblock Cid 3 110 1");
+        Assert.Contains("slots slots: 7x Rusty gear, -", w.Dialogs("Cid"));
+        w.Run("take Cid game:gear-rusty 7", "close Cid");
+        Assert.Equal("(no dialog)", w.Dialogs("Cid"));
         Assert.Equal(0, Count(Inv(w, Box), "game:gear-rusty"));
         Assert.Contains(w.Server.Service.Reg.TreasuryLog, e => e.Key == "treasury-log-tronc-empty" && e.Amount == 7 && e.Name == "Cid");
     }

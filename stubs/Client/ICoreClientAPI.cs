@@ -2,6 +2,7 @@
 // handed; stubs/Host/ClientApi.cs implements it for each player.
 using System;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
@@ -35,6 +36,7 @@ namespace Vintagestory.API.Client
     public interface IClientNetworkAPI : INetworkAPI
     {
         IClientNetworkChannel GetChannel(string channelName);
+        void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null);
         /// <summary>An inventory packet from a slot grid.</summary>
         void SendPacketClient(object packet);
     }

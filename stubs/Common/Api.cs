@@ -134,8 +134,21 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
         public virtual void OnBlockRemoved() { }
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
-        public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual void MarkDirty(bool redrawOnClient = false) { }
+        /// <summary>On the server: a packet the block entity's copy on a player's client sent.</summary>
+        public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
+        /// <summary>On a client: a packet the block entity on the server sent.</summary>
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
+    }
+
+    public enum EnumBlockEntityPacketId { Open = 1000, Close = 1001 }
+
+    /// <summary>What a block does beyond its type: the game's own behaviors, named in a block type's "behaviors".</summary>
+    public abstract class BlockBehavior
+    {
+        public Block block;
+        protected BlockBehavior(Block block) { this.block = block; }
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
     }
 
     /// <summary>A block entity holding an inventory that players open and close.</summary>
@@ -203,6 +216,7 @@ namespace Vintagestory.API.Server
     public interface IServerNetworkAPI : INetworkAPI
     {
         IServerNetworkChannel GetChannel(string channelName);
+        void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null);
     }
 
     public class LandClaim

@@ -89,7 +89,22 @@ namespace Vintagestory.API.Common
     {
         /// <summary>The block entity class placed with the block, if any.</summary>
         public string EntityClass;
+        public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
         public override EnumItemClass ItemClass => EnumItemClass.Block;
+
+        /// <summary>A right-click on the block: its behaviors answer in turn; the last one that handled it gives the answer.</summary>
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            bool result = false;
+            foreach (var behavior in BlockBehaviors)
+            {
+                var handling = EnumHandling.PassThrough;
+                bool answer = behavior.OnBlockInteractStart(world, byPlayer, blockSel, ref handling);
+                if (handling != EnumHandling.PassThrough) result = answer;
+                if (handling == EnumHandling.PreventSubsequent) break;
+            }
+            return result;
+        }
     }
 
     public class ItemStack

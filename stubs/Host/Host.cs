@@ -95,6 +95,7 @@ namespace Vintagestory.API.Host
                     var json = JObject.Parse(File.ReadAllText(file));
                     var block = new Block { EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"] };
                     Fill(block, domain, json);
+                    block.BlockBehaviors = (json["behaviors"] ?? new JArray()).Select(b => (BlockBehavior)Activator.CreateInstance(api.BlockBehaviorClasses[(string)b["name"]], block)).ToArray();
                     world.Blocks[block.Code] = block;
                 }
             }

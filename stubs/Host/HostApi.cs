@@ -140,6 +140,8 @@ namespace Vintagestory.API.Host
         readonly Dictionary<string, HostChannel> channels = new();
         public readonly Dictionary<string, Type> ItemClasses = new() { ["Item"] = typeof(Item) };
         public readonly Dictionary<string, Type> BlockEntityClasses = new();
+        /// <summary>The block behaviors the base game registers.</summary>
+        public readonly Dictionary<string, Type> BlockBehaviorClasses = new() { ["Container"] = typeof(GameContent.BlockBehaviorContainer) };
 
         protected HostApiBase(Host host, EnumAppSide side)
         {
@@ -222,7 +224,26 @@ namespace Vintagestory.API.Host
             Host.Print?.Invoke("[world] dropped " + itemstack + " at " + position);
         }
 
-        public BlockEntity GetBlockEntity(BlockPos position) => position != null && state.BlockEntities.TryGetValue(position, out var be) ? be : null;
+        /// <summary>On a client, its own copy of the server's block entity, made as the game makes it from the chunk's data; a
+        /// container's slots are kept in step with the server's, as the game sends them.</summary>
+        public BlockEntity GetBlockEntity(BlockPos position)
+        {
+            if (position == null || !state.BlockEntities.TryGetValue(position, out var be)) return null;
+            if (api.Side == EnumAppSide.Server) return be;
+            if (own.TryGetValue(position, out var copy) && copy.Of == be) return copy.Mine;
+            var mine = (BlockEntity)Activator.CreateInstance(be.GetType());
+            mine.Pos = be.Pos.Copy();
+            mine.Block = GetBlock(be.Block?.Code);
+            own[position] = (be, mine);
+            mine.Initialize(api);
+            if (be is BlockEntityContainer from && mine is BlockEntityContainer to)
+            {
+                for (int i = 0; i < from.Inventory.Count; i++) to.Inventory[i].Itemstack = from.Inventory[i].Itemstack?.Clone();
+                from.Inventory.SlotModified += i => { if (i >= 0) to.Inventory[i].Itemstack = from.Inventory[i].Itemstack?.Clone(); };
+            }
+            return mine;
+        }
+        readonly Dictionary<BlockPos, (BlockEntity Of, BlockEntity Mine)> own = new();
         public object GetChunkAtBlockPos(BlockPos pos) => state.Unloaded.Contains(pos) ? null : state;
 
         /// <summary>Puts a block entity at its position and starts it.</summary>
@@ -248,6 +269,8 @@ namespace Vintagestory.API.Host
         IServerEventAPI ICoreServerAPI.Event => Events;
         IServerNetworkAPI ICoreServerAPI.Network => this;
         public IServerNetworkChannel GetChannel(string channelName) => Channel(channelName);
+        public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null)
+            => Host.Enqueue(player.PlayerUID, () => Host.ClientOf(player.PlayerUID)?.ClientWorld.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data));
         public IWorldManagerAPI WorldManager => this;
         public ISaveGame SaveGame => Host.State.SaveGame;
         public IPermissionManager Permissions => this;
@@ -296,6 +319,8 @@ namespace Vintagestory.API.Host
         public IInputAPI Input { get; }
         public IRenderAPI Render { get; }
         public IClientNetworkChannel GetChannel(string channelName) => Channel(channelName);
+        public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null)
+            => Host.Enqueue(null, () => Host.Server.ServerWorld.GetBlockEntity(pos)?.OnReceivedClientPacket(Host.Server.PlayerView(PlayerUid), packetId, data));
         /// <summary>Slot grids send no packets here: the host moves stacks into the server's inventory itself (escrow, put, take).</summary>
         public void SendPacketClient(object packet) { }
 

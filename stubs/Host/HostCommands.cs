@@ -63,9 +63,9 @@ namespace Vintagestory.API.Host
                 "claim" => Do(() => host.State.Claims.All.Add(new LandClaim { OwnedByPlayerUid = Server(w[1]).PlayerUID, Start = Pos(w, 2), End = Pos(w, 5) })),
                 "use" => Use(w[1]),
                 "useblock" => UseBlock(w[1], Pos(w, 2)),
-                "put" => Say(Move(w[1], w[2], Int(w[3]), true)),
-                "take" => Say(Move(w[1], w[2], Int(w[3]), false)),
-                "close" => Do(() => { var p = Server(w[1]); foreach (var inv in p.Opened.Values.ToList()) p.CloseInventory(inv); }),
+                "put" => Say(Move(w[1], w[2], Int(w[3]), true, Container(w[1]))),
+                "take" => Say(Move(w[1], w[2], Int(w[3]), false, Container(w[1]))),
+                "close" => Do(() => Dialogs(w[1]).OfType<GuiDialogBlockEntity>().FirstOrDefault()?.TryClose()),
                 "dialogs" => Say(string.Join("\n", Dialogs(w[1]).Select(GuiDriver.Describe)) is { Length: > 0 } d ? d : "(no dialog)"),
                 "click" => Say(Dialogs(w[1]).Any(d => GuiDriver.Click(d, Rest(2))) ? "clicked" : "no such button"),
                 "type" => Say(Dialogs(w[1]).Any(d => GuiDriver.Type(d, w[2], Rest(3))) ? "typed" : "no such field"),
@@ -113,25 +113,34 @@ namespace Vintagestory.API.Host
             return "ok";
         }
 
-        /// <summary>A right-click on a block: the client's input handlers first, then the block entity on the server.</summary>
+        /// <summary>A right-click on a block: the client's input handlers first, then the block (its behaviors) on the
+        /// client and, when the client's answers it, on the server.</summary>
         string UseBlock(string name, BlockPos pos)
         {
             var capi = Client(name);
-            capi.PlayerView.CurrentBlockSelection = new BlockSelection { Position = pos };
+            var sel = new BlockSelection { Position = pos };
+            capi.PlayerView.CurrentBlockSelection = sel;
             var handled = ((InputApi)capi.Input).Trigger(EnumEntityAction.InWorldRightMouseDown, true);
             host.Pump();
             if (handled == EnumHandling.PreventDefault) return "ok";
-            var be = host.Server.ServerWorld.GetBlockEntity(pos);
-            if (be == null) return Say("no block entity there");
-            be.OnPlayerRightClick(Server(name), new BlockSelection { Position = pos });
+            var block = host.Server.ServerWorld.GetBlockEntity(pos)?.Block;
+            if (block == null) return Say("no block there");
+            if (capi.ClientWorld.GetBlock(block.Code).OnBlockInteractStart(capi.World, capi.PlayerView, sel))
+                block.OnBlockInteractStart(host.Server.World, Server(name), sel);
             return "ok";
         }
 
-        /// <summary>Moves stacks between the bags and the container the player has open.</summary>
-        string Move(string name, string code, int n, bool into)
+        /// <summary>The server's side of the inventory that the player's open container dialog shows.</summary>
+        IInventory Container(string name)
+        {
+            var id = Dialogs(name).OfType<GuiDialogBlockEntity>().FirstOrDefault()?.Inventory.InventoryID;
+            return id != null && Server(name).Opened.TryGetValue(id, out var inv) ? inv : throw new ArgumentException(name + " has no container open");
+        }
+
+        /// <summary>Moves stacks between the bags and an inventory the player has open.</summary>
+        string Move(string name, string code, int n, bool into, IInventory open)
         {
             var p = Server(name);
-            var open = p.Opened.Values.LastOrDefault() ?? throw new ArgumentException(name + " has no container open");
             var bags = new[] { p.GetOwnInventory("hotbar"), p.GetOwnInventory("backpack") }.SelectMany(i => i);
             var from = into ? bags : open;
             var to = into ? open : (IInventory)null;
@@ -167,8 +176,7 @@ namespace Vintagestory.API.Host
             var p = Server(name);
             var inv = p.Opened.Values.LastOrDefault(i => i.InventoryID.StartsWith("contratsgages-gage-"));
             if (inv == null) return "no draft open";
-            p.Opened[inv.InventoryID] = inv;
-            var said = Move(name, code, n, true);
+            var said = Move(name, code, n, true, inv);
             var mirror = Client(name).PlayerView.Opened.TryGetValue(inv.InventoryID, out var m) ? m : null;
             if (mirror != null)
                 for (int i = 0; i < inv.Count; i++)
