@@ -155,6 +155,8 @@ public class ContractLifeTests
         w.Run("use Ann", "escrow Ann game:flint 4", "restart");
         Sees(w, "inv Ann", "8x game:flint");
         Assert.True(w.Said("Your unsealed draft's pledge has been returned to you."));
+        w.Run("use Ann");                                                   // the same form, a new empty draft
+        Assert.Contains("slots escrow: -, -, -, -, -, -", w.Dialogs("Ann"));
     }
 
     [Fact]

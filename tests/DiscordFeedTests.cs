@@ -157,7 +157,9 @@ public sealed class DiscordFeedTests : IDisposable
         db.SetEnableDiscord("board-1", true);
         w.Run("hours 0.1");                                   // the join's name callback
         Assert.Equal("Ann", db.GetPlayerDisplayName(w.Host.Player("Ann").Uid));
-        w.Run("use Ann", "choose Ann kind-3 on", "type Ann title Mend the fence", "click Ann Seal and post");
-        Assert.True(w.Said("[NoticeBoard] Discord notice: Ann posted on Market"));
+        w.Run("nametag Ann Anne of Ghent", "use Ann", "choose Ann kind-3 on", "type Ann title Mend the fence", "click Ann Seal and post");
+        Assert.True(w.Said("[NoticeBoard] Ann signs as Anne of Ghent"));
+        Assert.StartsWith("1. Anne of Ghent,", w.Run("papers 0 110 2"));
+        Assert.True(w.Said("[NoticeBoard] Discord notice: Anne of Ghent posted on Market"));
     }
 }

@@ -99,8 +99,10 @@ public class TermsRegistryTests
     [Fact]
     public void Registry_FromCommandAndRequest_TabsAndCounts_NothingForNonStaff()
     {
-        using var w = Posted(null, 3, false, "Bob");
+        using var w = Posted(null, 3, false);
         w.Run("join Sam staff", "join Dee", "chat Sam /contrat registre");
+        Assert.Contains("*Posted (1) | Under way (0) | Disputes (0) | Closed (0)", w.Dialogs("Sam"));
+        w.Run("link Bob contrat://voir/1", "click Bob Take a place");           // the open registry follows
         Assert.Contains("*Posted (0) | Under way (1) | Disputes (0) | Closed (0)", w.Dialogs("Sam"));
         Assert.Contains("n° 0001   Firewood", w.Run("choose Sam tabs Under way (1)", "dialogs Sam"));
 
@@ -139,13 +141,14 @@ public class TermsRegistryTests
     [Fact]
     public void Command_FromConsoleAndStaff_RefusedToOthers_UnknownNumberAnswered()
     {
-        using var w = Posted(null, 3, false, "Bob", "Cid");
+        using var w = Posted(cfg => cfg.ExtendDays = 5, 3, false, "Bob", "Cid");
         w.Run("join Sam staff");
         Assert.Contains("place 2: Cid — Under way", w.Run("chat console /contrat voir 1"));
         Assert.Equal("Done, by order of the staff.", w.Run("chat console /contrat regler 1 1"));
         Assert.Equal("This place is no longer under way.", w.Run("chat console /contrat regler 1 1"));
         Assert.Equal("Done, by order of the staff.", w.Run("chat Sam /contrat rembourser 1 2"));
-        Assert.Equal("Term extended: due in 17 days.", w.Run("chat Sam /contrat prolonger 1 10"));
+        Assert.Equal("Term extended: due in 12 days.", w.Run("chat Sam /contrat prolonger 1"));     // the config's days
+        Assert.Equal("Term extended: due in 22 days.", w.Run("chat Sam /contrat prolonger 1 10"));
         Assert.Equal("No treasury chest is known.", w.Run("chat Sam /contrat tresor"));
         w.Run("place contratsgages:treasury 3 110 0");
         Assert.Contains("at 3, 110, 0", w.Run("chat console /contrat tresor"));

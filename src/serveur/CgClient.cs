@@ -195,6 +195,7 @@ public class CgClient : IDisposable
                     RequestView(dialog.View);
                 foreach (GuiDialogSouche dialog in open.OfType<GuiDialogSouche>().Where(d => d.ContractId == id).ToList())
                     RequestView(dialog.View);
+                if (open.OfType<GuiDialogRegistre>().Any()) Request(Act.Registry);
                 break;
             }
             case "cg.close":

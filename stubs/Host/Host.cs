@@ -287,6 +287,10 @@ namespace Vintagestory.API.Host
             clients.Clear();
             foreach (var p in online) p.State = EnumClientState.Offline;
             Start();
+            // read back from the save, every stack stands for its item or block of the new world
+            foreach (var slot in State.Players.Values.SelectMany(p => p.Hotbar.Concat(p.Backpack).Concat(p.LeftHand))
+                .Concat(State.BlockEntities.Values.OfType<BlockEntityContainer>().SelectMany(be => be.Inventory)).Where(s => !s.Empty))
+                slot.Itemstack.Collectible = (CollectibleObject)Server.ServerWorld.GetItem(slot.Itemstack.Collectible.Code) ?? Server.ServerWorld.GetBlock(slot.Itemstack.Collectible.Code);
             foreach (var p in online) Join(p.Name);
         }
 

@@ -16,7 +16,7 @@ namespace Vintagestory.API.Host
 {
     public class HostCommands(Host host)
     {
-        public const string Help = "join NAME [staff] | leave NAME | give NAME CODE [N] | hold NAME CODE [N] | lefthand NAME CODE | at NAME X Y Z | "
+        public const string Help = "join NAME [staff] | leave NAME | give NAME CODE [N] | hold NAME CODE [N] | lefthand NAME CODE | at NAME X Y Z | nametag NAME TEXT | "
             + "sneak NAME on|off | board X Y Z [NAME] | discord X Y Z on|off | papers X Y Z | unpin X Y Z N | place CODE X Y Z | break X Y Z | unload|load X Y Z | claim OWNER X1 Y1 Z1 X2 Y2 Z2 | use NAME | "
             + "useblock NAME X Y Z | put NAME CODE N | take NAME CODE N | close NAME | dialogs NAME | click NAME LABEL | type NAME KEY TEXT | "
             + "choose NAME KEY VALUE | escrow NAME CODE N | link NAME URL | kill NAME ENTITYCODE | hours N | realhours N | "
@@ -51,6 +51,7 @@ namespace Vintagestory.API.Host
                 "hold" => Do(() => { var s = Server(w[1]).ActiveHotbarSlot; s.Itemstack = Stack(w[2], w.Length > 3 ? Int(w[3]) : 1); s.MarkDirty(); }),
                 "lefthand" => Do(() => { var s = Server(w[1]).Entity.LeftHandItemSlot; s.Itemstack = Stack(w[2], 1); s.MarkDirty(); }),
                 "at" => Do(() => Server(w[1]).Entity.Pos.SetPos(double.Parse(w[2], CultureInfo.InvariantCulture), double.Parse(w[3], CultureInfo.InvariantCulture), double.Parse(w[4], CultureInfo.InvariantCulture))),
+                "nametag" => Do(() => Server(w[1]).Entity.GetBehavior<GameContent.EntityBehaviorNameTag>().DisplayName = Rest(2)),
                 "sneak" => Do(() => Server(w[1]).Entity.Controls.ShiftKey = w[2] == "on"),
                 "board" => Say("board " + NoticeBoardModSystem.CreateBoard(host.Server, Pos(w, 1), "", w.Length > 4 ? Rest(4) : "Notice Board").BoardId),
                 "discord" => Say(new SQLiteHandler().SetEnableDiscord(new SQLiteHandler().GetBoardByPos(NoticeBoard.Utils.PositionHelper.ToPosString(Pos(w, 1)))?.BoardId, w[4] == "on") ? "ok" : "no board there"),

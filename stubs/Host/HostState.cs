@@ -161,7 +161,8 @@ namespace Vintagestory.API.Host
         public readonly List<(ItemStack Stack, Vec3d Pos)> Dropped = new();
         public readonly List<string> Sounds = new();
         public readonly HashSet<string> EnabledMods = new() { "game", "noticeboard", "contratsgages" };
-        public long ElapsedMs;
+        /// <summary>The game has been running a moment when anyone joins.</summary>
+        public long ElapsedMs = 10000;
         public long NextEntityId = 1;
 
         public HostState(string dataDir)
