@@ -224,6 +224,8 @@ namespace Vintagestory.API.Host
             Host.Print?.Invoke("[world] dropped " + itemstack + " at " + position);
         }
 
+        readonly Dictionary<BlockPos, (BlockEntity Of, BlockEntity Mine)> own = new();
+
         /// <summary>On a client, its own copy of the server's block entity, made as the game makes it from the chunk's data; a
         /// container's slots are kept in step with the server's, as the game sends them.</summary>
         public BlockEntity GetBlockEntity(BlockPos position)
@@ -243,7 +245,6 @@ namespace Vintagestory.API.Host
             }
             return mine;
         }
-        readonly Dictionary<BlockPos, (BlockEntity Of, BlockEntity Mine)> own = new();
         public object GetChunkAtBlockPos(BlockPos pos) => state.Unloaded.Contains(pos) ? null : state;
 
         /// <summary>Puts a block entity at its position and starts it.</summary>

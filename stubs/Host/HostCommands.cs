@@ -115,7 +115,7 @@ namespace Vintagestory.API.Host
         }
 
         /// <summary>A right-click on a block: the client's input handlers first, then the block (its behaviors) on the
-        /// client and, when the client's answers it, on the server.</summary>
+        /// client and, when the client's block takes it, on the server.</summary>
         string UseBlock(string name, BlockPos pos)
         {
             var capi = Client(name);
