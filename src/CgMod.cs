@@ -28,7 +28,7 @@ public class CgMod : ModSystem
     {
         CgConfig config = null;
         try { config = api.LoadModConfig<CgConfig>(ConfigFile); }
-        catch (System.Exception e) { api.Logger.Error("[ContratsGages] Could not read {0}, using the defaults: {1}", ConfigFile, e.Message); }
+        catch (System.Exception e) { api.Logger.Error("[ContratsGages] Could not read {0}, using the defaults: {1}", ConfigFile, e.Message); config = new CgConfig(); }
         if (config == null)
         {
             config = new CgConfig();

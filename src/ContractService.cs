@@ -215,7 +215,7 @@ namespace ContratsGages
             int days = cfg.DurationChoices.Contains(spec.Days) ? spec.Days : cfg.DefaultDays;
 
             c.CoinsPerLot = Math.Max(0, spec.CoinsPerLot);
-            int perLot = c.CoinsPerLot * c.Lots;
+            int perLot = (int)Math.Min((long)c.CoinsPerLot * c.Lots, int.MaxValue);
 
             // Couronne sans caisse choisie : ni pièces ni marchandise en jeu.
             if (crown && cfg.CrownTreasury && treasury == null && (perLot > 0 || escrow.Count > 0))

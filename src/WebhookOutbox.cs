@@ -63,7 +63,7 @@ namespace ContratsGages
                 ["allowed_mentions"] = new JObject { ["parse"] = new JArray() },
             };
             if (job.ThreadName.Length > 0) body["thread_name"] = Cut(job.ThreadName, 100);
-            string url = job.Webhook + (job.Webhook.Contains('?') ? "&" : "?") + "wait=" + (job.Sent != null ? "true" : "false")
+            string url = job.Webhook + (job.Webhook.Contains('?') ? "&" : "?") + "wait=" + (job.Sent != null || job.ThreadName.Length > 0 ? "true" : "false")
                        + (thread.Length > 0 ? "&thread_id=" + Uri.EscapeDataString(thread) : "");
 
             using var content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
@@ -74,12 +74,12 @@ namespace ContratsGages
                 log.Warning("[ContratsGages] Discord webhook answered {0}: {1}", (int)res.StatusCode, Cut(answer, 200));
                 return;
             }
-            if (job.Sent == null) return;
+            if (job.Sent == null && job.ThreadName.Length == 0) return;
             var reply = JObject.Parse(answer);
             job.MessageId = (string)reply["id"] ?? "";
             job.ChannelId = (string)reply["channel_id"] ?? "";
             string message = job.MessageId, channel = job.ChannelId;
-            toGame(() => job.Sent(message, channel));
+            if (job.Sent != null) toGame(() => job.Sent(message, channel));
         }
 
         static string Cut(string text, int max) => text.Length <= max ? text : text[..(max - 1)] + "…";

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Vintagestory.API.Common;
 using Vintagestory.GameContent;
 using Xunit;
@@ -85,6 +86,8 @@ public class ContractLifeTests
         w.Run("kill Bob game:deer-redbrocket-female", "hours 0.05", "click Bob Claim the reward");
         Assert.True(w.Said("Bounty fulfilled: Job."));
         Sees(w, "inv Bob", "contratsgages:quittance");
+        w.Run("hold Ann contratsgages:formulaire 1", "use Ann", "choose Ann kind-1 on");
+        Assert.Single(Regex.Matches(w.Dialogs("Ann"), "button \"Chicken\""));    // hen and rooster, one species
     }
 
     [Fact]
@@ -256,15 +259,16 @@ public class ContractLifeTests
         using var w = new TestWorld(cfg => cfg.MaxWantedItems = 2).WithBoard();
         var (s, ann, board) = (w.Server.Service, w.Server.Online("uid-ann"), w.Server.Boards.Get("board-1"));
         Want W(string code, bool any = false) => new() { Item = new StackData { Code = code }, AnyVariant = any };
-        Outcome Post(List<Want> wants, int lots = 1, int flint = 0)
+        Outcome Post(List<Want> wants, int lots = 1, int flint = 0, int coins = 0)
         {
             var escrow = flint == 0 ? new List<ItemStack>() : new() { new ItemStack(w.Server.Api.World.GetItem(new AssetLocation("game:flint")), flint) };
-            return s.Post(ann, new DraftSpec { Title = "T", Wants = wants, Lots = lots, BoardId = board.Id }, escrow, board, null, out _);
+            return s.Post(ann, new DraftSpec { Title = "T", Wants = wants, Lots = lots, CoinsPerLot = coins, BoardId = board.Id }, escrow, board, null, out _);
         }
 
         Assert.Equal("err-wants-overlap", Post(new() { W("game:hide-raw-small", true), W("game:hide-raw-large") }).Key);
         Assert.Equal("err-wants-too-many", Post(new() { W("game:flint"), W("game:firewood"), W("game:ingot-iron") }).Key);
         var split = Post(new() { W("game:firewood") }, lots: 2, flint: 3);
         Assert.Equal("The pledge must divide evenly among 2 places: Flint does not.", L.In("en", split.Key, split.Args));
+        Assert.Equal("err-purse-low", Post(new() { W("game:firewood") }, lots: 2, coins: 1 << 30).Key);   // a total past int's range
     }
 }

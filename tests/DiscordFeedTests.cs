@@ -75,6 +75,15 @@ public sealed class DiscordFeedTests : IDisposable
         var c = w.Server.Service.Get(1);
         Assert.Equal((posts[0].MessageId, posts[0].ThreadId), (c.DiscordMessageId, c.DiscordThreadId));
         Assert.Contains(At("staff", 1), p => p.Content.Contains("settled by order of"));
+
+        var opener = new DiscordJob { Webhook = hooks.Url("contracts"), Content = "Opened", ThreadName = "No callback" };
+        using (var outbox = new WebhookOutbox(w.Server.Api.Logger, apply => apply()))
+        {
+            outbox.Enqueue(opener);
+            outbox.Enqueue(new DiscordJob { Webhook = hooks.Url("contracts"), Content = "Reply", InThreadOf = opener });
+        }
+        posts = At("contracts", 5);
+        Assert.Equal(("Reply", posts[3].ThreadId), (posts[^1].Content, posts[^1].Query.GetValueOrDefault("thread_id")));
     }
 
     [Fact]

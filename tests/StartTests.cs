@@ -20,6 +20,11 @@ public class StartTests
         w.Server.Service.Reg.Contracts[7] = new Contract { Id = 7, Title = "Kept" };
         w.Run("restart");
         Assert.Equal("Kept", w.Server.Service.Get(7).Title);
+
+        File.WriteAllText(stored.Single(), "{\"MaxLots\": 3,");            // a slip in the owner's file
+        w.Run("restart");
+        Assert.Equal(10, w.Server.Config.MaxLots);
+        Assert.Equal("{\"MaxLots\": 3,", File.ReadAllText(stored.Single()));   // read as defaults, never overwritten
     }
 
     [Fact]

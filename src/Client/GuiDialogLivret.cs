@@ -95,10 +95,10 @@ public class GuiDialogLivret : GuiDialogDocument
             y2 += 16;
             sheet.TextAt(e.Title, Ink.Title(17), entryX, y2, column2);
             y2 += Sheet.Measure(Ink.Title(17), e.Title, column2) + 2;
-            sheet.TextAt(L.Get("livret-entry-line", e.IssuerName,
-                    e.RewardText.Length > 0 ? e.RewardText : L.Get("doc-no-reward")),
-                Ink.Body(13), entryX, y2, column2);
-            y2 += Sheet.Measure(Ink.Body(13), e.IssuerName + e.RewardText, column2) + 4;
+            string line = L.Get("livret-entry-line", e.IssuerName,
+                e.RewardText.Length > 0 ? e.RewardText : L.Get("doc-no-reward"));
+            sheet.TextAt(line, Ink.Body(13), entryX, y2, column2);
+            y2 += Sheet.Measure(Ink.Body(13), line, column2) + 4;
             if (e.Review.Length > 0)
             {
                 string quote = "« " + e.Review + " »";

@@ -786,7 +786,7 @@ namespace ContratsGages
         {
             int n = Math.Max(1, spec.Lots);
             List<ItemStack> stacks = EscrowStacks();
-            int coins = spec.CoinsPerLot * n;
+            int coins = (int)Math.Min((long)spec.CoinsPerLot * n, int.MaxValue);
             int items = stacks.Sum(s => s.StackSize);
             if (coins == 0 && items == 0) return L.Get("draft-escrow-empty");
             string tokens = coins > 0 ? L.Coins(coins) : "";
@@ -815,7 +815,7 @@ namespace ContratsGages
             if (!staff && ctx.OpenContracts >= ctx.MaxOpen) problems.Add(L.Get("err-too-many-open", ctx.MaxOpen));
 
             int n = Math.Max(1, spec.Lots);
-            int coins = spec.CoinsPerLot * n;
+            int coins = (int)Math.Min((long)spec.CoinsPerLot * n, int.MaxValue);
             if (coins > 0 && (!staff || ctx.TreasuryMode))
             {
                 int balance = Money.Balance(capi.World.Player);

@@ -279,7 +279,7 @@ public class CgClient : IDisposable
         int z = (int)(v.TargetZ - v.SpawnZ);
         string title = v.PlaceName.Trim().Length > 0 ? v.PlaceName.Trim() : L.Get("doc-ref", v.Ref);
         Api.SendChatMessage($"/waypoint addati x {x} 0 {z} false crimson {title}");
-        Api.TriggerIngameDiscovery(this, "contratsgages", L.Get("toast-marked", v.PlaceName));
+        Api.TriggerIngameDiscovery(this, "contratsgages", L.Get("toast-marked", title));
     }
 
     /// <summary>How many of this item the player is carrying (hotbar + backpack).</summary>

@@ -27,7 +27,7 @@ public static class Creatures
     public static string KeyOf(AssetLocation code)
     {
         var segments = code.Path.Split('-');
-        var species = segments.Length >= 2 ? segments[0] + "-" + segments[1] : segments[0];
+        var species = segments[0];
         return code.Domain + ":" + species;
     }
 

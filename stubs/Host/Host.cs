@@ -136,7 +136,7 @@ namespace Vintagestory.API.Host
             Item("game:hide-raw-large", "Large raw hide");
             Item("game:firewood", "Firewood");
             foreach (var v in new[] { 1, 5, 10, 50, 100, 500, 1000 }) Item("anycoin:coin-" + v, v + "-coin");
-            foreach (var code in new[] { "wolf-eurasian-adult-male", "wolf-eurasian-adult-female", "wolf-eurasian-baby", "deer-redbrocket-male", "bear-brown-adult-male", "drifter-normal", "chicken-rooster", "player" })
+            foreach (var code in new[] { "wolf-eurasian-adult-male", "wolf-eurasian-adult-female", "wolf-eurasian-baby", "deer-redbrocket-male", "bear-brown-adult-male", "drifter-normal", "chicken-rooster", "chicken-hen", "player" })
             {
                 var props = new EntityProperties { Code = new AssetLocation("game", code) };
                 props.Server.BehaviorsAsJsonObj = new[] { new JsonObject(new JObject { ["code"] = "health" }) };
