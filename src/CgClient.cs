@@ -106,7 +106,7 @@ public class CgClient : IDisposable
                 PlaceDto place = JsonUtil.FromString<PlaceDto>(r.Json);
                 Show(new GuiDialogPrompt(this, L.Get("prompt-treasury-title"),
                     L.Get("prompt-treasury-text", place.Name), L.Get("prompt-treasury-confirm"),
-                    multiline: true, limit: 48, accept: name =>
+                    withInput: true, limit: 48, accept: name =>
                     {
                         place.Name = name;
                         Request("cg.treasury-name", json: JsonUtil.ToString(place));
@@ -118,7 +118,7 @@ public class CgClient : IDisposable
                 PlaceDto place = JsonUtil.FromString<PlaceDto>(r.Json);
                 Show(new GuiDialogPrompt(this, L.Get("prompt-tronc-title"),
                     L.Get("prompt-tronc-text", L.Coins(place.Amount)), L.Get("prompt-tronc-confirm"),
-                    multiline: true, limit: 6, accept: text =>
+                    withInput: true, limit: 6, accept: text =>
                     {
                         place.Amount = int.TryParse(text.Trim(), out int amount) ? amount : 0;
                         Request("cg.tronc-give", json: JsonUtil.ToString(place));
@@ -132,8 +132,8 @@ public class CgClient : IDisposable
             case "cg.draft-opened":
             {
                 DraftContext ctx = JsonUtil.FromString<DraftContext>(r.Json);
-                GuiDialogDraft open = Find<GuiDialogDraft>(_ => true);
-                if (open != null) open.UpdateBoards(ctx.Boards);
+                GuiDialogDraft existing = Find<GuiDialogDraft>(_ => true);
+                if (existing != null) existing.UpdateBoards(ctx.Boards);
                 else Show(new GuiDialogDraft(this, ctx));
                 break;
             }
@@ -151,10 +151,10 @@ public class CgClient : IDisposable
             case "cg.contract-view":
             {
                 ContractView view = JsonUtil.FromString<ContractView>(r.Json);
-                GuiDialogContract open = Find<GuiDialogContract>(d => d.ContractId == view.Id && d.View.Role == view.Role);
-                if (open != null)
+                GuiDialogContract existing = Find<GuiDialogContract>(d => d.ContractId == view.Id && d.View.Role == view.Role);
+                if (existing != null)
                 {
-                    open.Update(view);
+                    existing.Update(view);
                     break;
                 }
                 Find<GuiDialogContract>(d => d.ContractId == view.Id)?.TryClose();
@@ -164,8 +164,8 @@ public class CgClient : IDisposable
             case "cg.souche-view":
             {
                 ContractView view = JsonUtil.FromString<ContractView>(r.Json);
-                GuiDialogSouche open = Find<GuiDialogSouche>(d => d.ContractId == view.Id && d.View.Role == view.Role);
-                if (open != null) open.Update(view);
+                GuiDialogSouche existing = Find<GuiDialogSouche>(d => d.ContractId == view.Id && d.View.Role == view.Role);
+                if (existing != null) existing.Update(view);
                 else Show(new GuiDialogSouche(this, view));
                 break;
             }
@@ -176,8 +176,8 @@ public class CgClient : IDisposable
             case "cg.registry-view":
             {
                 RegistryView view = JsonUtil.FromString<RegistryView>(r.Json);
-                GuiDialogRegistre open = Find<GuiDialogRegistre>(_ => true);
-                if (open != null) open.Update(view);
+                GuiDialogRegistre existing = Find<GuiDialogRegistre>(_ => true);
+                if (existing != null) existing.Update(view);
                 else Show(new GuiDialogRegistre(this, view));
                 break;
             }
@@ -243,14 +243,14 @@ public class CgClient : IDisposable
 
     public void AskOffer(ContractView v, int no)
         => Show(new GuiDialogPrompt(this, L.Get("prompt-offer-title"), L.Get("prompt-offer-text"),
-            L.Get("prompt-offer-confirm"), multiline: true, limit: 120,
+            L.Get("prompt-offer-confirm"), withInput: true, limit: 120,
             accept: review => Request("cg.offer", v.Id, no, review)));
 
     public void AskDispute(ContractView v)
     {
         int no = v.Mine?.No ?? 0;
         Show(new GuiDialogPrompt(this, L.Get("prompt-dispute-title"), L.Get("prompt-dispute-text"),
-            L.Get("prompt-dispute-confirm"), multiline: true, limit: 200,
+            L.Get("prompt-dispute-confirm"), withInput: true, limit: 200,
             accept: note => Request("cg.dispute", v.Id, no, note)));
     }
 
@@ -258,18 +258,18 @@ public class CgClient : IDisposable
     {
         int no = v.Mine?.No ?? 0;
         Show(new GuiDialogPrompt(this, L.Get("prompt-abandon-title"), L.Get("prompt-abandon-text"),
-            L.Get("prompt-abandon-confirm"), multiline: false, limit: 0,
+            L.Get("prompt-abandon-confirm"), withInput: false, limit: 0,
             accept: _ => Request("cg.abandon", v.Id, no)));
     }
 
     public void ConfirmCancelFree(ContractView v)
         => Show(new GuiDialogPrompt(this, L.Get("prompt-cancel-title"), L.Get("prompt-cancel-text", v.Free),
-            L.Get("prompt-cancel-confirm"), multiline: false, limit: 0,
+            L.Get("prompt-cancel-confirm"), withInput: false, limit: 0,
             accept: _ => Request("cg.cancel-free", v.Id)));
 
     public void ConfirmStaffCancel(ContractView v)
         => Show(new GuiDialogPrompt(this, L.Get("prompt-staff-cancel-title"), L.Get("prompt-staff-cancel-text"),
-            L.Get("prompt-staff-cancel-confirm"), multiline: false, limit: 0,
+            L.Get("prompt-staff-cancel-confirm"), withInput: false, limit: 0,
             accept: _ => StaffAction(v.Id, 0, "cancel")));
 
     /// <summary>/waypoint at the place, by its place numbering (no external mod involved).</summary>
@@ -286,9 +286,9 @@ public class CgClient : IDisposable
     public int CountInBags(string code, bool anyVariant)
     {
         int count = 0;
-        foreach (string inventory in new[] { GlobalConstants.hotBarInvClassName, GlobalConstants.backpackInvClassName })
+        foreach (string invId in new[] { GlobalConstants.hotBarInvClassName, GlobalConstants.backpackInvClassName })
         {
-            IInventory bag = Api.World.Player?.InventoryManager.GetOwnInventory(inventory);
+            IInventory bag = Api.World.Player?.InventoryManager.GetOwnInventory(invId);
             if (bag == null) continue;
             foreach (ItemSlot slot in bag)
                 if (slot?.Itemstack != null && StackUtil.Matches(slot.Itemstack, code, anyVariant))

@@ -45,8 +45,8 @@ public class CgServer
         {
             foreach (var pl in api.World.AllOnlinePlayers.Cast<IServerPlayer>())
             {
-                var el = new PlayerActor(pl, api);
-                if (el.IsStaff) el.Chat(key, args);
+                var actor = new PlayerActor(pl, api);
+                if (actor.IsStaff) actor.Chat(key, args);
             }
         };
 
@@ -331,10 +331,10 @@ public class CgServer
 
             case "cg.tronc-give":
             {
-                var pl = JsonUtil.FromString<PlaceDto>(req.Json);
-                if (pl == null || !Near(player, BlockEntityCgTronc.PosOf(pl))) break;
-                if (Api.World.BlockAccessor.GetBlockEntity(BlockEntityCgTronc.PosOf(pl)) is not BlockEntityCgTronc be) break;
-                Reply(actor, Treasury.Give(be, actor, pl.Amount));
+                var place = JsonUtil.FromString<PlaceDto>(req.Json);
+                if (place == null || !Near(player, BlockEntityCgTronc.PosOf(place))) break;
+                if (Api.World.BlockAccessor.GetBlockEntity(BlockEntityCgTronc.PosOf(place)) is not BlockEntityCgTronc be) break;
+                Reply(actor, Treasury.Give(be, actor, place.Amount));
                 break;
             }
 
@@ -394,9 +394,9 @@ public class CgServer
                 Reply(actor, o);
                 if (o.Ok && to is PlayerActor tp)
                 {
-                    var c2 = Service.Get(req.ContractId);
-                    var issuerName = c2.Crown ? c2.IssuerName : actor.Name;
-                    Send(tp.Player, "cg.offer-view", Views.Offer(c2, c2.Engagement(req.No), tp, issuerName, Service.OfferReview(c2.Id, req.No)));
+                    var c = Service.Get(req.ContractId);
+                    var issuerName = c.Crown ? c.IssuerName : actor.Name;
+                    Send(tp.Player, "cg.offer-view", Views.Offer(c, c.Engagement(req.No), tp, issuerName, Service.OfferReview(c.Id, req.No)));
                 }
                 break;
             }
@@ -447,8 +447,8 @@ public class CgServer
         if (spec == null) return;
         var slot = FindForm(player);
         if (slot == null) { actor.Toast("error", "err-no-form"); return; }
-        var treasury = spec.Crown && actor.IsStaff;
-        if (Config.RequireInkAndQuill && !treasury && !HasWritingTool(player)) { actor.Toast("error", "err-no-quill"); return; }
+        var crown = spec.Crown && actor.IsStaff;
+        if (Config.RequireInkAndQuill && !crown && !HasWritingTool(player)) { actor.Toast("error", "err-no-quill"); return; }
 
         var board = actor.Eye == null ? null : Boards.FindNear(actor.Eye, Config.BoardReach).FirstOrDefault(b => b.Id == spec.BoardId);
         var problem = board == null ? null : Boards.PostProblem(player, board);

@@ -69,8 +69,8 @@ public class Commands(CgServer server)
     {
         if (caller.Player is IServerPlayer player)
         {
-            var a = new PlayerActor(player, Api);
-            return a.IsStaff ? a : null;      // null tells the caller there is no staff seat here
+            var actor = new PlayerActor(player, Api);
+            return actor.IsStaff ? actor : null;      // null tells the caller there is no staff seat here
         }
 
         // The console has no account, but it may supervise.

@@ -152,7 +152,7 @@ namespace ContratsGages
         {
             contract = null;
             bool crown = spec.Crown && issuer.IsStaff;
-            bool worksOnly = !crown || cfg.CrownTreasury;
+            bool issuerPays = !crown || cfg.CrownTreasury;
             var treasury = crown && cfg.CrownTreasury && Reg.Treasuries.TryGetValue(spec.TreasuryId ?? "", out var t) ? t : null;
 
             string title = (spec.Title ?? "").Trim();
@@ -215,16 +215,16 @@ namespace ContratsGages
             int days = cfg.DurationChoices.Contains(spec.Days) ? spec.Days : cfg.DefaultDays;
 
             c.CoinsPerLot = Math.Max(0, spec.CoinsPerLot);
-            int perLot = (int)Math.Min((long)c.CoinsPerLot * c.Lots, int.MaxValue);
+            int totalCoins = (int)Math.Min((long)c.CoinsPerLot * c.Lots, int.MaxValue);
 
             // Couronne sans caisse choisie : ni pièces ni marchandise en jeu.
-            if (crown && cfg.CrownTreasury && treasury == null && (perLot > 0 || escrow.Count > 0))
+            if (crown && cfg.CrownTreasury && treasury == null && (totalCoins > 0 || escrow.Count > 0))
                 return Outcome.Fail("err-no-treasury");
 
             if (c.CoinsPerLot > 0)
             {
                 if (!issuer.CoinsEnabled) return Outcome.Fail("err-coins-disabled");
-                if (worksOnly && issuer.Balance < perLot) return Outcome.Fail("err-purse-low", Money.Format(perLot, issuer.Lang), Money.Format(issuer.Balance, issuer.Lang));
+                if (issuerPays && issuer.Balance < totalCoins) return Outcome.Fail("err-purse-low", Money.Format(totalCoins, issuer.Lang), Money.Format(issuer.Balance, issuer.Lang));
             }
 
             if (escrow.Any(StackUtil.IsOwnPaper)) return Outcome.Fail("err-escrow-paper");
@@ -233,16 +233,16 @@ namespace ContratsGages
                 return Outcome.Fail("err-escrow-split", c.Lots, remainder == null ? "?" : StackUtil.Name(remainder, issuer.Lang));
             c.RewardPerLot = parts.Select(StackData.From).ToList();
 
-            bool hasReward = perLot > 0 || c.RewardPerLot.Count > 0;
+            bool hasReward = totalCoins > 0 || c.RewardPerLot.Count > 0;
 
             if (board == null) return Outcome.Fail("err-no-board");
             if (boardProblem != null) return Outcome.Fail(boardProblem);
 
             string refCode = Reg.NextId.ToString("0000");
-            if (worksOnly && perLot > 0 && !issuer.Debit(perLot, PurseNote.Of("contract", "purse-pledge", refCode, title)))
-                return Outcome.Fail("err-purse-low", Money.Format(perLot, issuer.Lang), Money.Format(issuer.Balance, issuer.Lang));
+            if (issuerPays && totalCoins > 0 && !issuer.Debit(totalCoins, PurseNote.Of("contract", "purse-pledge", refCode, title)))
+                return Outcome.Fail("err-purse-low", Money.Format(totalCoins, issuer.Lang), Money.Format(issuer.Balance, issuer.Lang));
 
-            c.IssuerFunded = crown && worksOnly;
+            c.IssuerFunded = crown && issuerPays;
             c.TreasuryId = treasury?.Id ?? "";
             c.Id = Reg.NextId++;
             c.CreatedHours = Now;
@@ -253,7 +253,7 @@ namespace ContratsGages
                 c.Anonymous || c.Crown, Waypoint(c));
             if (c.MessageId <= 0)
             {
-                if (worksOnly && perLot > 0) issuer.Credit(perLot, PurseNote.Of("contract", "purse-unpledge", refCode, title));
+                if (issuerPays && totalCoins > 0) issuer.Credit(totalCoins, PurseNote.Of("contract", "purse-unpledge", refCode, title));
                 return Outcome.Fail("err-post-failed");
             }
 
@@ -261,7 +261,7 @@ namespace ContratsGages
             Journal(c, crown ? "journal-posted-crown" : "journal-posted", issuer.Name, board.Name);
             if (treasury != null && hasReward)
                 Treasury?.Log("treasury-log-contract", issuer.Name, treasury.Name,
-                    perLot + c.RewardPerLot.Sum(r => Money.CoinValue(r.Resolve(World)) * r.Size) * c.Lots,
+                    totalCoins + c.RewardPerLot.Sum(r => Money.CoinValue(r.Resolve(World)) * r.Size) * c.Lots,
                     c.RewardPerLot.Where(r => Money.CoinValue(r.Resolve(World)) == 0).Sum(r => r.Size) * c.Lots, c.Reference);
             Dirty = true;
             contract = c;
@@ -468,17 +468,17 @@ namespace ContratsGages
             }
             if (e.TakerUid != taker.Uid) return Outcome.Fail("err-not-yours");
 
-            var seller = FindOnline(offer.IssuerUid);
+            var issuer = FindOnline(offer.IssuerUid);
             offers.Remove(key);
 
             if (!accept)
             {
-                seller?.Chat("chat-offer-refused", taker.Name, c.Title);
+                issuer?.Chat("chat-offer-refused", taker.Name, c.Title);
                 return Outcome.Success("toast-offer-refused");
             }
-            if (seller == null) return Outcome.Fail("err-issuer-gone");
+            if (issuer == null) return Outcome.Fail("err-issuer-gone");
 
-            string problem = OfferProblem(seller, c, e, out _);
+            string problem = OfferProblem(issuer, c, e, out _);
             if (problem != null) return Outcome.Fail(problem);
 
             // Les ouvrages quittent le sac seulement au moment où le règlement a lieu pour de bon.
@@ -486,10 +486,10 @@ namespace ContratsGages
             {
                 var goods = new List<ItemStack>();
                 if (!TakeWants(taker, c, goods)) return MissingOutcome(taker, c);
-                foreach (var s in goods) seller.Give(s);
+                foreach (var s in goods) issuer.Give(s);
             }
             Settle(c, e, offer.Review, taker);
-            seller.Toast("discovery", "toast-settled-issuer", taker.Name);
+            issuer.Toast("discovery", "toast-settled-issuer", taker.Name);
             return Outcome.Success("toast-settled", c.Reference);
         }
 
@@ -512,9 +512,9 @@ namespace ContratsGages
             else
             {
                 // Preneur hors ligne : la quittance attend avec la paye.
-                var badge = new List<StackData>(c.RewardPerLot);
-                if (paper != null) badge.Add(StackData.From(paper));
-                Pay(e.TakerUid, c.CoinsPerLot, badge, PaidNote(c), payerKey, c.Title, c.Reference, payer);
+                var deferred = new List<StackData>(c.RewardPerLot);
+                if (paper != null) deferred.Add(StackData.From(paper));
+                Pay(e.TakerUid, c.CoinsPerLot, deferred, PaidNote(c), payerKey, c.Title, c.Reference, payer);
             }
 
             if (!Reg.History.TryGetValue(e.TakerUid, out var list))

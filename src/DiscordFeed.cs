@@ -26,7 +26,7 @@ public class DiscordFeed : IDisposable
     readonly TreasuryBook treasury;
     readonly ConcurrentQueue<Action> replies = new();       // ids rendus par la file, appliqués au tick
     readonly Dictionary<int, DiscordJob> opening = new();   // annonces parties, ids pas encore rendus
-    readonly long tick;
+    readonly long tickListener;
     IDiscordOutbox outbox;
 
     public DiscordFeed(ICoreServerAPI api, CgConfig config, ContractService service, TreasuryBook treasury)
@@ -38,7 +38,7 @@ public class DiscordFeed : IDisposable
         service.OnJournal += OnJournal;
         service.OnTally += OnTally;
         treasury.OnLog += OnLog;
-        tick = api.Event.RegisterGameTickListener(OnTick, 1000);
+        tickListener = api.Event.RegisterGameTickListener(OnTick, 1000);
     }
 
     /// <summary>La file d'envoi ; la vraie n'est créée qu'au premier envoi.</summary>
@@ -77,10 +77,10 @@ public class DiscordFeed : IDisposable
             Sent = (message, channel) =>
             {
                 opening.Remove(id);
-                var k = service.Get(id);
-                if (k == null) return;
-                k.DiscordMessageId = message;
-                k.DiscordThreadId = forum ? channel : "";
+                var contract = service.Get(id);
+                if (contract == null) return;
+                contract.DiscordMessageId = message;
+                contract.DiscordThreadId = forum ? channel : "";
                 service.Dirty = true;
             },
         };
@@ -171,9 +171,9 @@ public class DiscordFeed : IDisposable
         }
         else
         {
-            double per = Cal.HoursPerDay > 0 ? Cal.HoursPerDay : 24;
-            day = "game-" + (long)(Cal.TotalHours / per);
-            hour = (int)(Cal.TotalHours % per);
+            double hoursPerDay = Cal.HoursPerDay > 0 ? Cal.HoursPerDay : 24;
+            day = "game-" + (long)(Cal.TotalHours / hoursPerDay);
+            hour = (int)(Cal.TotalHours % hoursPerDay);
             date = GameDate.Format(Cal, Cal.TotalHours, D.Language);
         }
         if (hour < D.GazetteHour || reg.GazetteDay == day) return;
@@ -195,7 +195,7 @@ public class DiscordFeed : IDisposable
 
     public void Dispose()
     {
-        api.Event.UnregisterGameTickListener(tick);
+        api.Event.UnregisterGameTickListener(tickListener);
         service.OnJournal -= OnJournal;
         service.OnTally -= OnTally;
         treasury.OnLog -= OnLog;

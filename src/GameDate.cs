@@ -16,11 +16,11 @@ public static class GameDate
     {
         float hpd = cal.HoursPerDay > 0 ? cal.HoursPerDay : 24;
         int dpm = Math.Max(1, cal.DaysPerMonth);
-        int month = (int)(Math.Max(0, totalHours) / hpd / (dpm * 12));
+        int year = (int)(Math.Max(0, totalHours) / hpd / (dpm * 12));
         int monthOfYear = Math.Clamp((int)(Math.Max(0, totalHours) / hpd) % (dpm * 12) / dpm, 0, 11);
         int day = (int)(Math.Max(0, totalHours) / hpd) % dpm + 1;
         string monthName = L.Game(lang, "month-" + Months[monthOfYear]);
-        return L.In(lang, "date-format", day, monthName, month);
+        return L.In(lang, "date-format", day, monthName, year);
     }
 
     /// <summary>Separation in game time, as a relative phrase in hours or days.</summary>

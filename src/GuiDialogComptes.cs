@@ -67,25 +67,25 @@ public class GuiDialogComptes : GuiDialogDocument
         y += Sheet.Measure(Ink.BodyItalic(12), L.Get("ledger-note"), contentWidth);
 
         // the dated movements, a page at a time
-        double x = middle + 28, bw = PageWidth - 56, py = 30;
-        sheet.TextAt(L.Get("ledger-movements").ToUpperInvariant(), Ink.Colored(Ink.Label(13), Ink.Soft), x, py, bw);
-        py += 26;
-        if (view.Lines.Count == 0) sheet.TextAt(L.Get("ledger-empty"), Ink.BodyItalic(15), x, py, bw);
+        double x = middle + 28, column2 = PageWidth - 56, y2 = 30;
+        sheet.TextAt(L.Get("ledger-movements").ToUpperInvariant(), Ink.Colored(Ink.Label(13), Ink.Soft), x, y2, column2);
+        y2 += 26;
+        if (view.Lines.Count == 0) sheet.TextAt(L.Get("ledger-empty"), Ink.BodyItalic(15), x, y2, column2);
         foreach (LedgerLine line in view.Lines.Skip(page * PerPage).Take(PerPage))
         {
-            sheet.TextAt(line.Date, Ink.Colored(Ink.Label(11), Ink.Soft), x, py, bw);
-            py += 15;
-            sheet.TextAt(line.Text, Ink.Body(13), x, py, bw);
-            py += Sheet.Measure(Ink.Body(13), line.Text, bw) + 8;
+            sheet.TextAt(line.Date, Ink.Colored(Ink.Label(11), Ink.Soft), x, y2, column2);
+            y2 += 15;
+            sheet.TextAt(line.Text, Ink.Body(13), x, y2, column2);
+            y2 += Sheet.Measure(Ink.Body(13), line.Text, column2) + 8;
         }
 
-        double bottom = Math.Max(Math.Max(y + 40, py + 10), 480);
+        double bottom = Math.Max(Math.Max(y + 40, y2 + 10), 480);
         if (Pages > 1)
         {
             sheet.Button("<", () => Turn(-1), x, bottom, 40, 30, InkButtonStyle.Ink, page > 0, size: 16);
             sheet.TextAt(L.Get("livret-page", page + 1, Pages), Ink.BodyItalic(13),
-                x + 50, bottom + 6, bw - 100, EnumTextOrientation.Center);
-            sheet.Button(">", () => Turn(1), x + bw - 40, bottom, 40, 30, InkButtonStyle.Ink, page < Pages - 1, size: 16);
+                x + 50, bottom + 6, column2 - 100, EnumTextOrientation.Center);
+            sheet.Button(">", () => Turn(1), x + column2 - 40, bottom, 40, 30, InkButtonStyle.Ink, page < Pages - 1, size: 16);
         }
         // the trench between the two pages
         sheet.Draw(middle - 1, 10, 2, bottom + 20, (Context ctx, ImageSurface _, ElementBounds b) =>

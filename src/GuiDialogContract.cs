@@ -185,16 +185,16 @@ namespace ContratsGages
                     // Tally of the progress so far.
                     int count = v.Mine?.Progress ?? 0;
                     int target = Math.Max(1, v.Quantity);
-                    double tickThick = 22;
-                    double tickWidth = Math.Min(s.Inner, Ink.TallyWidth(target, tickThick) + 10);
-                    double top2 = s.Y;
-                    s.Draw(s.Pad + 4, top2, tickWidth, tickThick + 4, (ctx, surf, b) =>
+                    double tallyHeight = 22;
+                    double tallyWidth = Math.Min(s.Inner, Ink.TallyWidth(target, tallyHeight) + 10);
+                    double top = s.Y;
+                    s.Draw(s.Pad + 4, top, tallyWidth, tallyHeight + 4, (ctx, surf, b) =>
                         Ink.Tally(ctx, b.drawX + GuiElement.scaled(4), b.drawY + GuiElement.scaled(2), count, target,
                             b.OuterHeight - GuiElement.scaled(4), v.Id));
                     if (v.Mine != null)
                         s.TextAt(L.Get("doc-tally", count, target), Ink.BodyItalic(13),
-                            s.Pad + tickWidth + 16, top2 + 3, s.Inner - tickWidth - 16, EnumTextOrientation.Left);
-                    s.Y = top2 + tickThick + 12;
+                            s.Pad + tallyWidth + 16, top + 3, s.Inner - tallyWidth - 16, EnumTextOrientation.Left);
+                    s.Y = top + tallyHeight + 12;
                     break;
                 }
                 case ContractKind.Expedition:

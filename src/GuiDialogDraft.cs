@@ -706,10 +706,10 @@ namespace ContratsGages
             var composer = SingleComposer;
             if (composer == null) return;
             Want selected = CurrentWant;
-            ItemStack wanting = selected?.Item?.Resolve(capi.World);
-            composer.GetDynamicText("itemname")?.SetNewText(wanting == null
+            ItemStack selectedStack = selected?.Item?.Resolve(capi.World);
+            composer.GetDynamicText("itemname")?.SetNewText(selectedStack == null
                     ? L.Get("draft-no-item")
-                    : L.Get("draft-want-line", wantIndex + 1, spec.Wants.Count, wanting.GetName()) + (selected.AnyVariant ? " (" + StackUtil.VariantPattern(selected.Item.Code) + ")" : ""));
+                    : L.Get("draft-want-line", wantIndex + 1, spec.Wants.Count, selectedStack.GetName()) + (selected.AnyVariant ? " (" + StackUtil.VariantPattern(selected.Item.Code) + ")" : ""));
             CreatureDto creature = ctx.Creatures.FirstOrDefault(x => x.Key == spec.CreatureKey);
             composer.GetDynamicText("creaturename")?.SetNewText(creature == null
                 ? L.Get("draft-no-creature") : L.Get("draft-creature-chosen", creature.Name));
@@ -789,9 +789,9 @@ namespace ContratsGages
             int coins = (int)Math.Min((long)spec.CoinsPerLot * n, int.MaxValue);
             int items = stacks.Sum(s => s.StackSize);
             if (coins == 0 && items == 0) return L.Get("draft-escrow-empty");
-            string tokens = coins > 0 ? L.Coins(coins) : "";
-            string metal = items > 0 ? L.Get("draft-escrow-items", items) : "";
-            string content = string.Join(" + ", new[] { tokens, metal }.Where(t => t.Length > 0));
+            string coinsText = coins > 0 ? L.Coins(coins) : "";
+            string itemsText = items > 0 ? L.Get("draft-escrow-items", items) : "";
+            string content = string.Join(" + ", new[] { coinsText, itemsText }.Where(t => t.Length > 0));
             return n == 1
                 ? L.Get("draft-escrow-sum-one", content)
                 : L.Get("draft-escrow-sum", content, n);
@@ -849,13 +849,13 @@ namespace ContratsGages
             {
                 for (int b = a + 1; b < spec.Wants.Count; b++)
                 {
-                    Want wanted = spec.Wants[a];
+                    Want first = spec.Wants[a];
                     Want other = spec.Wants[b];
-                    ItemStack item = wanted.Item?.Resolve(capi.World);
-                    ItemStack one = other.Item?.Resolve(capi.World);
-                    if (item == null || one == null) continue; // the unknown is the server's verdict
-                    if (StackUtil.Matches(one, wanted.Item.Code, wanted.AnyVariant) || StackUtil.Matches(item, other.Item.Code, other.AnyVariant))
-                        return L.Get("err-wants-overlap", item.GetName(), one.GetName());
+                    ItemStack firstStack = first.Item?.Resolve(capi.World);
+                    ItemStack otherStack = other.Item?.Resolve(capi.World);
+                    if (firstStack == null || otherStack == null) continue; // the unknown is the server's verdict
+                    if (StackUtil.Matches(otherStack, first.Item.Code, first.AnyVariant) || StackUtil.Matches(firstStack, other.Item.Code, other.AnyVariant))
+                        return L.Get("err-wants-overlap", firstStack.GetName(), otherStack.GetName());
                 }
             }
             return null;

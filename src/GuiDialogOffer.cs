@@ -87,8 +87,8 @@ public class GuiDialogOffer : GuiDialogDocument
         }
 
         sheet.Y += 6;
-        CairoFont ledger = Ink.BodyItalic(12);
-        sheet.C.AddDynamicText(L.Get("offer-expires", view.Seconds), ledger,
+        CairoFont countdownFont = Ink.BodyItalic(12);
+        sheet.C.AddDynamicText(L.Get("offer-expires", view.Seconds), countdownFont,
             ElementBounds.Fixed(sheet.Pad, sheet.Y, sheet.Inner, 18), "countdown");
         sheet.Y += 24;
 

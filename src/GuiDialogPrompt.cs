@@ -19,12 +19,12 @@ public class GuiDialogPrompt : GuiDialogDocument
     string value = "";
 
     public GuiDialogPrompt(CgClient cg, string title, string message, string confirm,
-        bool multiline, int limit, Action<string> accept) : base(cg)
+        bool withInput, int limit, Action<string> accept) : base(cg)
     {
         this.title = title;
         this.message = message;
         this.confirm = confirm;
-        this.withInput = multiline;
+        this.withInput = withInput;
         this.maxLength = limit;
         this.onConfirm = accept;
         Compose();

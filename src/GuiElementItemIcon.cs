@@ -37,8 +37,7 @@ public class GuiElementItemIcon : GuiElement
     {
         if (slot.Itemstack == null) return;
 
-        double size = Bounds.InnerWidth / 2;
-        api.Render.RenderItemstackToGui(slot, Bounds.renderX + size, Bounds.renderY + Bounds.InnerHeight / 2, 450, (float)(Bounds.InnerWidth * 0.55), -1, true, false, true);
+        api.Render.RenderItemstackToGui(slot, Bounds.renderX + Bounds.InnerWidth / 2, Bounds.renderY + Bounds.InnerHeight / 2, 450, (float)(Bounds.InnerWidth * 0.55), -1, true, false, true);
     }
 
     public override void OnMouseMove(ICoreClientAPI api, MouseEvent args)

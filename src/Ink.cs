@@ -91,10 +91,10 @@ public static class Ink
         Edge(ctx, x, y, w, h, seed, s);
         using (var grad = new LinearGradient(x, y, x + w * 0.3, y + h))
         {
-            double[] a = royal ? new double[] { 0.965, 0.945, 0.880, 1 } : PaperLight;
-            double[] b = royal ? new double[] { 0.910, 0.880, 0.790, 1 } : PaperMid;
-            grad.AddColorStop(0, new Color(a[0], a[1], a[2], 1));
-            grad.AddColorStop(1, new Color(b[0], b[1], b[2], 1));
+            double[] from = royal ? new double[] { 0.965, 0.945, 0.880, 1 } : PaperLight;
+            double[] to = royal ? new double[] { 0.910, 0.880, 0.790, 1 } : PaperMid;
+            grad.AddColorStop(0, new Color(from[0], from[1], from[2], 1));
+            grad.AddColorStop(1, new Color(to[0], to[1], to[2], 1));
             ctx.SetSource(grad);
             ctx.FillPreserve();
         }

@@ -16,13 +16,12 @@ public class ItemCgPaper : ItemRollable
     {
         base.OnLoaded(api);
 
-        string leaf = Code.Path;
         interactions = new[]
         {
             new WorldInteraction
             {
                 MouseButton = EnumMouseButton.Right,
-                ActionLangCode = "contratsgages:" + (leaf == Papers.Formulaire ? "doc-help-write" : "doc-help-read")
+                ActionLangCode = "contratsgages:" + (Code.Path == Papers.Formulaire ? "doc-help-write" : "doc-help-read")
             }
         };
     }

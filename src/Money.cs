@@ -156,9 +156,9 @@ public static class Money
         {
             var taken = take;
             var values = holdings.Where(kv => kv.Key > left && kv.Value - taken.GetValueOrDefault(kv.Key) > 0).Select(kv => kv.Key);
-            int minMulti = values.Min(); // exists: the range was verified to hold `amount`
-            take[minMulti] = take.GetValueOrDefault(minMulti) + 1;
-            change = minMulti - left;
+            int cover = values.Min(); // exists: the range was verified to hold `amount`
+            take[cover] = take.GetValueOrDefault(cover) + 1;
+            change = cover - left;
         }
         return true;
     }
@@ -173,10 +173,10 @@ public static class Money
             var col = (CollectibleObject)world.GetItem(loc) ?? world.GetBlock(loc);
             if (col is null) continue;
             int remaining = count;
-            int per = Math.Max(1, col.MaxStackSize);
+            int maxPerStack = Math.Max(1, col.MaxStackSize);
             while (remaining > 0)
             {
-                int take = Math.Min(remaining, per);
+                int take = Math.Min(remaining, maxPerStack);
                 stacks.Add(new ItemStack(col, take));
                 remaining -= take;
             }

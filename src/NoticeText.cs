@@ -19,15 +19,15 @@ namespace ContratsGages
         {
             var sb = new StringBuilder();
 
-            string hat = c.Crown ? L.In(lang, "notice-header-crown", Clean(c.IssuerName))
-                                 : L.In(lang, "notice-header-" + EnumKeys.Key(c.Kind));
+            string header = c.Crown ? L.In(lang, "notice-header-crown", Clean(c.IssuerName))
+                                    : L.In(lang, "notice-header-" + EnumKeys.Key(c.Kind));
 
             // The author behind the name: what he is, or his standing. Anonymous is not a person.
             if (!c.Crown && !c.Anonymous && c.IssuerQuality.Trim().Length > 0)
-                hat += " — " + Clean(c.IssuerQuality.Trim());
+                header += " — " + Clean(c.IssuerQuality.Trim());
 
             sb.Append("<font size=\"13\" weight=\"bold\" color=\"#7a5a32\">")
-              .Append(hat.ToUpperInvariant()).Append("</font><br>");
+              .Append(header.ToUpperInvariant()).Append("</font><br>");
             sb.Append("<font size=\"19\"><strong>").Append(Clean(c.Title)).Append("</strong></font><br>");
             if (c.Text.Length > 0) sb.Append(Clean(Shorten(c.Text, TeaserLength))).Append("<br>");
             sb.Append(Requirement(c, world, lang)).Append("<br>");
@@ -133,7 +133,7 @@ namespace ContratsGages
         }
 
         // Drops the angle brackets that VTML would read as tags.
-        public static string PlainName(string vtmlLessName) =>
-            new string(vtmlLessName.Where(ch => ch != '<' && ch != '>').ToArray());
+        public static string PlainName(string name) =>
+            new string(name.Where(ch => ch != '<' && ch != '>').ToArray());
     }
 }

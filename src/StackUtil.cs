@@ -70,15 +70,15 @@ public static class StackUtil
         foreach (var stack in merged)
         {
             if (stack.StackSize % lots != 0) { offender = stack; return false; }
-            int perStack = stack.StackSize / lots;
+            int remaining = stack.StackSize / lots;
             var col = stack.Collectible;
             int maxPerStack = Math.Max(1, col.MaxStackSize);
-            while (perStack > 0)
+            while (remaining > 0)
             {
                 var piece = stack.Clone();
-                piece.StackSize = Math.Min(perStack, maxPerStack);
+                piece.StackSize = Math.Min(remaining, maxPerStack);
                 perLot.Add(piece);
-                perStack -= piece.StackSize;
+                remaining -= piece.StackSize;
             }
         }
         return true;

@@ -136,19 +136,19 @@ namespace ContratsGages
             int placed = goods.Sum(g => Money.CoinValue(g) * g.StackSize);
             coinsLeft = Math.Max(0, coins - placed);
 
-            int left = 0;
+            int items = 0;
             foreach (var d in stacks)
             {
                 var s = d.Resolve(sapi.World);
                 if (s == null) continue;
                 goods.Add(s);
-                left += Money.CoinValue(s) > 0 ? 0 : s.StackSize;
+                items += Money.CoinValue(s) > 0 ? 0 : s.StackSize;
                 placed += Money.CoinValue(s) * s.StackSize;
             }
             var pending = chest != null ? Insert(chest.Inventory, goods) : goods;
             info.Pending.AddRange(pending.Select(StackData.From));
             if (chest != null) Recount(chest);
-            if (placed > 0 || left > 0) Log("treasury-log-refund", c.IssuerName, info.Name, placed, left, c.Reference);
+            if (placed > 0 || items > 0) Log("treasury-log-refund", c.IssuerName, info.Name, placed, items, c.Reference);
             service.Dirty = true;
             return true;
         }
@@ -212,7 +212,7 @@ namespace ContratsGages
         // The name of the treasury at this place, or of the nearest one within reach.
         public string PlaceOf(BlockPos pos)
         {
-            if (Reg.Treasuries.TryGetValue(IdOf(pos), out var whole)) return whole.Name;
+            if (Reg.Treasuries.TryGetValue(IdOf(pos), out var here)) return here.Name;
             var near = Reg.Treasuries.Values
                 .Where(t => t.Dim == pos.dimension)
                 .OrderBy(t => (double)(t.X - pos.X) * (t.X - pos.X) + (double)(t.Y - pos.Y) * (t.Y - pos.Y) + (double)(t.Z - pos.Z) * (t.Z - pos.Z))
