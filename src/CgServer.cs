@@ -346,7 +346,7 @@ public class CgServer
             {
                 var c = Service.Get(req.ContractId);
                 if (c == null) { actor.Toast("error", "err-unknown"); return; }
-                var eng = c.Engagements.LastOrDefault(e => e.TakerUid == actor.Uid && EnumKeys.IsActive(e.State));
+                var eng = c.Engagements.LastOrDefault(e => e.TakerUid == actor.Uid && e.State.IsActive());
                 var role = req.Json == "staff" && actor.IsStaff ? "staff" :
                     Service.IsIssuer(actor, c) ? "issuer" : eng != null ? "taker" : "public";
                 SendContract(player, actor, c.Id, role, eng?.No ?? req.No);

@@ -65,7 +65,7 @@ public class Commands(CgServer server)
     // ---- authority ----------------------------------------------------------
     // The command bypasses the panel, so the staff test runs here as well.
 
-    private IActor? StaffActor(Caller caller)
+    private IActor StaffActor(Caller caller)
     {
         if (caller.Player is IServerPlayer player)
         {
@@ -96,7 +96,7 @@ public class Commands(CgServer server)
     {
         var actor = StaffActor(args.Caller);
         if (actor == null) return Denied(args.Caller);
-        var filter = ((string?)args[0] ?? "ouverts").ToLowerInvariant();
+        var filter = ((string)args[0] ?? "ouverts").ToLowerInvariant();
         var lang = Lang(args.Caller);
         // Three readings, as the operator reaches for them: what is live, what is in dispute, everything.
         var lines = new List<string>();
@@ -171,15 +171,15 @@ public class ConsoleActor : IActor
     public string Account => "Console";
     public string Lang => "en";
     public bool IsStaff => true;
-    public Vec3d? Eye => null;
+    public Vec3d Eye => null;
     public bool CoinsEnabled => Money.Enabled;
     public int Balance => 0;
     public int Count(Func<ItemStack, bool> match) => 0;
     public bool Take(Func<ItemStack, bool> match, int qty, List<ItemStack> taken) => qty <= 0;
     public void Give(ItemStack stack) { /* the operator has no pocket to return a covenant to */ }
     public void SwapPaper(int contractId, int no, ItemStack replacement) { }
-    public bool Debit(int coins, PurseNote? note = null) => coins <= 0;
-    public void Credit(int coins, PurseNote? note = null) { }
+    public bool Debit(int coins, PurseNote note = null) => coins <= 0;
+    public void Credit(int coins, PurseNote note = null) { }
     public void Chat(string key, params object[] args) { }
     public void Toast(string kind, string key, params object[] args) { }
 }

@@ -50,7 +50,7 @@ namespace ContratsGages
             => Reg.Contracts.Values.Count(c => c.IsOpen && c.IssuerUid == uid && !Passed(c));
 
         public int ActiveCount(string uid)
-            => Reg.Contracts.Values.Sum(c => c.Engagements.Count(e => e.TakerUid == uid && EnumKeys.IsActive(e.State)));
+            => Reg.Contracts.Values.Sum(c => c.Engagements.Count(e => e.TakerUid == uid && e.State.IsActive()));
 
         public bool IsIssuer(IActor actor, Contract c) => c.IssuerUid == actor.Uid || (c.Crown && actor.IsStaff);
 
@@ -676,7 +676,7 @@ namespace ContratsGages
             var c = Get(cid);
             var e = c?.Engagement(no);
             if (c == null || e == null) return Outcome.Fail("err-unknown");
-            if (!EnumKeys.IsActive(e.State)) return Outcome.Fail("err-not-active");
+            if (!e.State.IsActive()) return Outcome.Fail("err-not-active");
             Journal(c, "journal-staff-settled", staff.Name, e.No.ToString());
             Settle(c, e, "", null);
             return Outcome.Success("toast-staff-done");
@@ -687,7 +687,7 @@ namespace ContratsGages
             var c = Get(cid);
             var e = c?.Engagement(no);
             if (c == null || e == null) return Outcome.Fail("err-unknown");
-            if (!EnumKeys.IsActive(e.State)) return Outcome.Fail("err-not-active");
+            if (!e.State.IsActive()) return Outcome.Fail("err-not-active");
 
             e.State = EngagementState.Rembourse;
             FindOnline(e.TakerUid)?.SwapPaper(c.Id, e.No, null);
@@ -706,7 +706,7 @@ namespace ContratsGages
             if (!c.IsOpen) return Outcome.Fail("err-closed");
 
             int refunding = c.FreeLots;
-            foreach (var e in c.Engagements.Where(e => EnumKeys.IsActive(e.State)))
+            foreach (var e in c.Engagements.Where(e => e.State.IsActive()))
             {
                 e.State = EngagementState.Rembourse;
                 FindOnline(e.TakerUid)?.SwapPaper(c.Id, e.No, null);
@@ -901,7 +901,7 @@ namespace ContratsGages
         public void Purge()
         {
             if (cfg.PurgeClosedAfterDays <= 0) return;   // 0 n'efface jamais
-            double limit = Now - GameDate.DaysToHours(World.Calendar, cfg.PurgeClosedAfterDays);
+            double limit = Now - GameDate.DaysToHours(Cal, cfg.PurgeClosedAfterDays);
             long realLimit = Term.RealNow - (long)cfg.PurgeClosedAfterDays * 86400;
             bool real = cfg.RealClock;
             foreach (var c in Reg.Contracts.Values.Where(c => !c.IsOpen && (real && c.ClosedUtc > 0

@@ -17,7 +17,7 @@ public class DraftManager
     readonly ContractService service;
     readonly Dictionary<string, InventoryGeneric> open = new();
 
-    public DraftManager(Vintagestory.API.Server.ICoreServerAPI sapi, ContractService service)
+    public DraftManager(ICoreServerAPI sapi, ContractService service)
     {
         this.sapi = sapi;
         this.service = service;

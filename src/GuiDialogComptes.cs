@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Cairo;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -40,7 +39,7 @@ public class GuiDialogComptes : GuiDialogDocument
         y += 24;
         sheet.TextAt(L.Get("ledger-title"), Ink.Title(28), left, y, contentWidth);
         y += 46;
-        sheet.Draw(left, y, contentWidth, 8, (Context ctx, ImageSurface _, ElementBounds b) =>
+        sheet.Draw(left, y, contentWidth, 8, (ctx, _, b) =>
             Ink.Rule(ctx, b.drawX, b.drawX + b.OuterWidth, b.drawY + b.OuterHeight / 2, 0.55));
         y += 18;
 
@@ -88,7 +87,7 @@ public class GuiDialogComptes : GuiDialogDocument
             sheet.Button(">", () => Turn(1), x + column2 - 40, bottom, 40, 30, InkButtonStyle.Ink, page < Pages - 1, size: 16);
         }
         // the trench between the two pages
-        sheet.Draw(middle - 1, 10, 2, bottom + 20, (Context ctx, ImageSurface _, ElementBounds b) =>
+        sheet.Draw(middle - 1, 10, 2, bottom + 20, (ctx, _, b) =>
         {
             ctx.SetSourceRGBA(Ink.Soft[0], Ink.Soft[1], Ink.Soft[2], 0.35);
             ctx.Rectangle(b.drawX, b.drawY, b.OuterWidth, b.OuterHeight);

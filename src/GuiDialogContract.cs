@@ -35,7 +35,7 @@ namespace ContratsGages
             string counts = view.Role == "taker"
                 ? string.Join(",", view.Wants.Select(w => w.Item == null ? 0 : Cg.CountInBags(w.Item.Code, w.AnyVariant)))
                 : "";
-            return Vintagestory.API.Common.JsonUtil.ToString(view) + "|" + counts;
+            return JsonUtil.ToString(view) + "|" + counts;
         }
 
         public override void OnGuiOpened()

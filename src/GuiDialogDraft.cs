@@ -271,7 +271,7 @@ namespace ContratsGages
             string[] holderValues = Enum.GetValues<Holder>().Select(h => ((int)h).ToString(CultureInfo.InvariantCulture)).ToArray();
             string[] holderNames = Enum.GetValues<Holder>().Select(h => L.HolderText(h)).ToArray();
             c.AddStaticText(L.Get("draft-holder"), label, B(RightX, sy + 6, 74, 20));
-            c.AddDropDown(holderValues, holderNames, Math.Clamp((int)spec.Holder, 0, holderValues.Length - 1),
+            c.AddDropDown(holderValues, holderNames, Math.Clamp(spec.Holder, 0, holderValues.Length - 1),
                 (code, _) => { spec.Holder = ParseInt(code, 0, 8); Refresh(); }, B(unitX, sy, 120, 28), "holder");
             string[] themeValues = new[] { "" }.Concat(ctx.Themes).ToArray();
             string[] themeNames = new[] { L.Get("draft-theme-board") }.Concat(ctx.Themes).ToArray();

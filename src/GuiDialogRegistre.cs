@@ -23,7 +23,7 @@ public class GuiDialogRegistre : GuiDialog
         Compose();
     }
 
-    public override string? ToggleKeyCombinationCode => null;
+    public override string ToggleKeyCombinationCode => null;
     public override bool UnregisterOnClose => true;
 
     public void Update(RegistryView view)
@@ -60,7 +60,7 @@ public class GuiDialogRegistre : GuiDialog
         CairoFont rowFont = CairoFont.WhiteSmallText();
         CairoFont columnsFont = CairoFont.WhiteDetailText().WithColor(GuiStyle.DialogDefaultTextColor);
 
-        GuiComposer? old = SingleComposer;
+        GuiComposer old = SingleComposer;
         GuiComposer composer = capi.Gui.CreateCompo("contratsgages-registre", dialogBounds)
             .AddShadedDialogBG(bgBounds, true, 5, 0.75f)
             .AddDialogTitleBar(L.Get("reg-title"), () => TryClose())
@@ -132,7 +132,7 @@ public class GuiDialogRegistre : GuiDialog
     void OnScroll(float value)
     {
         if (listBounds is null) return;
-        listBounds.fixedY = 0 - value;
+        listBounds.fixedY = -value;
         listBounds.CalcWorldBounds();
     }
 

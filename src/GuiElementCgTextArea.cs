@@ -23,7 +23,7 @@ public class GuiElementCgTextArea : GuiElementTextArea
         string before = GetText();
         int caret = CaretPosWithoutLineBreaks;
         base.OnKeyPress(api, args);
-        string? after = GetText();
+        string after = GetText();
         if (after == before) return;
 
         int caretEnd = after.Length == before.Length + 1 && caret <= before.Length && after == before.Insert(caret, args.KeyChar.ToString())

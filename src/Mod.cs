@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
@@ -63,13 +64,13 @@ namespace ContratsGages
         public int Quantity;
         public bool AnyVariant;
 
-        public System.Collections.Generic.List<Want> Wants = new System.Collections.Generic.List<Want>();
+        public List<Want> Wants = new List<Want>();
 
         public string CreatureName = "";
         public string PlaceName = "";
 
         public int Coins;
-        public System.Collections.Generic.List<StackData> Reward = new System.Collections.Generic.List<StackData>();
+        public List<StackData> Reward = new List<StackData>();
         public double TakenHours;
         public double SettledHours;
         public string Review = "";
@@ -152,7 +153,7 @@ namespace ContratsGages
                 CreatureName = c.CreatureName,
                 PlaceName = c.PlaceName,
                 Coins = c.CoinsPerLot,
-                Reward = new System.Collections.Generic.List<StackData>(c.RewardPerLot),
+                Reward = new List<StackData>(c.RewardPerLot),
                 TakenHours = e.TakenHours,
                 SettledHours = e.SettledHours,
                 Review = e.Review
@@ -252,7 +253,7 @@ namespace ContratsGages
 
         public double NowHours;
 
-        public int[] Durations = System.Array.Empty<int>();
+        public int[] Durations = Array.Empty<int>();
         public int DefaultDays = 7;
         public int MaxLots = 10;
         public int MaxTitle = 60;
@@ -261,13 +262,13 @@ namespace ContratsGages
         public int MaxRadius = 64;
         public int MaxWanted = 6;
 
-        public string[] Themes = System.Array.Empty<string>();
-        public System.Collections.Generic.List<BoardDto> Boards = new System.Collections.Generic.List<BoardDto>();
-        public System.Collections.Generic.List<WaypointDto> Waypoints = new System.Collections.Generic.List<WaypointDto>();
-        public System.Collections.Generic.List<CreatureDto> Creatures = new System.Collections.Generic.List<CreatureDto>();
-        public System.Collections.Generic.List<TreasuryDto> Treasuries = new System.Collections.Generic.List<TreasuryDto>();
+        public string[] Themes = Array.Empty<string>();
+        public List<BoardDto> Boards = new List<BoardDto>();
+        public List<WaypointDto> Waypoints = new List<WaypointDto>();
+        public List<CreatureDto> Creatures = new List<CreatureDto>();
+        public List<TreasuryDto> Treasuries = new List<TreasuryDto>();
 
-        public System.Collections.Generic.List<StackData> Escrow = new System.Collections.Generic.List<StackData>();
+        public List<StackData> Escrow = new List<StackData>();
 
         public string InventoryId = "";
     }
@@ -302,7 +303,7 @@ namespace ContratsGages
         [JsonIgnore]
         public string Lang = "";
 
-        public System.Collections.Generic.List<Want> Wants = new System.Collections.Generic.List<Want>();
+        public List<Want> Wants = new List<Want>();
         public int Quantity = 1;
 
         public int Lots = 1;
@@ -340,8 +341,8 @@ namespace ContratsGages
 
     public class LedgerView
     {
-        public System.Collections.Generic.List<LedgerTreasury> Treasuries = new System.Collections.Generic.List<LedgerTreasury>();
-        public System.Collections.Generic.List<LedgerLine> Lines = new System.Collections.Generic.List<LedgerLine>();
+        public List<LedgerTreasury> Treasuries = new List<LedgerTreasury>();
+        public List<LedgerLine> Lines = new List<LedgerLine>();
     }
 
     public class WantView
@@ -396,14 +397,14 @@ namespace ContratsGages
 
         public Remise Remise;
         public string RemiseText = "";
-        public System.Collections.Generic.List<WantView> Wants = new System.Collections.Generic.List<WantView>();
+        public List<WantView> Wants = new List<WantView>();
         public int Quantity;
         public bool HasPlace;
         public int Radius;
         public double TargetX, TargetY, TargetZ;
         public string CreatureName = "";
         public string PlaceName = "";
-        public System.Collections.Generic.List<StackData> Reward = new System.Collections.Generic.List<StackData>();
+        public List<StackData> Reward = new List<StackData>();
         public int Coins;
         public string RewardText = "";
 
@@ -414,7 +415,7 @@ namespace ContratsGages
 
         public string Role = "public";
         public EngagementView Mine;
-        public System.Collections.Generic.List<EngagementView> Engagements = new System.Collections.Generic.List<EngagementView>();
+        public List<EngagementView> Engagements = new List<EngagementView>();
 
         public bool CanTake;
         public bool CanDeliver;
@@ -431,7 +432,7 @@ namespace ContratsGages
         public string RepostProblem = "";
         public bool Staff;
 
-        public System.Collections.Generic.List<string> Journal = new System.Collections.Generic.List<string>();
+        public List<string> Journal = new List<string>();
     }
 
     public class OfferView
@@ -441,9 +442,9 @@ namespace ContratsGages
         public string Ref = "";
         public string IssuerName = "";
         public string Title = "";
-        public System.Collections.Generic.List<StackData> GiveItems = new System.Collections.Generic.List<StackData>();
+        public List<StackData> GiveItems = new List<StackData>();
         public string GiveText = "";
-        public System.Collections.Generic.List<StackData> Reward = new System.Collections.Generic.List<StackData>();
+        public List<StackData> Reward = new List<StackData>();
         public int Coins;
         public string RewardText = "";
         public string Review = "";
@@ -469,7 +470,7 @@ namespace ContratsGages
         public int Total;
         public int[] ByKind = new int[4];
         public int Coins;
-        public System.Collections.Generic.List<LivretEntry> Entries = new System.Collections.Generic.List<LivretEntry>();
+        public List<LivretEntry> Entries = new List<LivretEntry>();
     }
 
     public class RegistryRow
@@ -490,7 +491,7 @@ namespace ContratsGages
 
     public class RegistryView
     {
-        public System.Collections.Generic.List<RegistryRow> Rows = new System.Collections.Generic.List<RegistryRow>();
+        public List<RegistryRow> Rows = new List<RegistryRow>();
     }
 
     public class ToastView

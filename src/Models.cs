@@ -127,7 +127,7 @@ namespace ContratsGages
     {
         public double Hours;
         public string Key = "";
-        public string[] Args = System.Array.Empty<string>();
+        public string[] Args = Array.Empty<string>();
     }
 
     /// <summary>A payment a player could not receive yet: goods or coins waiting to be handed over.</summary>
@@ -137,7 +137,7 @@ namespace ContratsGages
         public List<StackData> Stacks = new List<StackData>();
 
         public string Key = "";
-        public string[] Args = System.Array.Empty<string>();
+        public string[] Args = Array.Empty<string>();
 
         public PurseNote Note;
     }

@@ -16,7 +16,7 @@ namespace ContratsGages;
 public class BoardInfo
 {
     public string Id = "", Name = "";
-    public Vintagestory.API.MathTools.BlockPos Pos = new BlockPos(0);
+    public BlockPos Pos = new BlockPos(0);
     public string OwnerUid = "";
     public bool Locked;
     public int Papers, MaxPapers;
@@ -42,7 +42,7 @@ public class NoticeBoards
     const int PermissionLocked = 2;
     readonly ICoreServerAPI sapi;
 
-    public NoticeBoards(Vintagestory.API.Server.ICoreServerAPI sapi) { this.sapi = sapi; }
+    public NoticeBoards(ICoreServerAPI sapi) { this.sapi = sapi; }
 
     /// <summary>Live host database; null when the host mod is absent or mid-load.</summary>
     public bool Ready => NoticeBoardModSystem.getModInstance()?.getDatabaseHandler() != null;
@@ -72,7 +72,7 @@ public class NoticeBoards
     }
 
     /// <summary>Boards within reach of the eye, nearest first.</summary>
-    public List<BoardInfo> FindNear(Vintagestory.API.MathTools.Vec3d eye, double reach)
+    public List<BoardInfo> FindNear(Vec3d eye, double reach)
     {
         var found = new List<BoardInfo>();
         if (!Ready) return found;
@@ -93,7 +93,7 @@ public class NoticeBoards
         return found.OrderBy(b => Distance(eye, b.Pos)).ToList();
     }
 
-    public static double Distance(Vintagestory.API.MathTools.Vec3d eye, BlockPos origin)
+    public static double Distance(Vec3d eye, BlockPos origin)
     {
         double dx = eye.X - origin.X, dy = eye.Y - origin.Y, dz = eye.Z - origin.Z;
         return Math.Sqrt(dx * dx + dy * dy + dz * dz);

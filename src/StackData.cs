@@ -32,7 +32,7 @@ public class StackData
     public ItemStack Resolve(IWorldAccessor world)
     {
         var loc = new AssetLocation(Code);
-        CollectibleObject col = !IsBlock ? (CollectibleObject)world.GetItem(loc) : world.GetBlock(loc);
+        CollectibleObject col = IsBlock ? world.GetBlock(loc) : world.GetItem(loc);
         if (col?.Code == null) return null;
         var stack = new ItemStack(col, Math.Max(1, Size));
         if (!string.IsNullOrEmpty(Attributes))

@@ -216,7 +216,7 @@ public class Views
     public OfferView Offer(Contract c, Engagement e, IActor taker, string issuerName, string review)
     {
         string lang = taker.Lang;
-        var view = new OfferView
+        return new OfferView
         {
             ContractId = c.Id,
             No = e.No,
@@ -237,7 +237,6 @@ public class Views
             Review = review,
             Seconds = service.Config.OfferSeconds
         };
-        return view;
     }
 
     /// <summary>The history ledger of a crafter, as seen by `viewer`.</summary>
