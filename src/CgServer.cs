@@ -205,7 +205,7 @@ public class CgServer
             MaxText = Config.MaxTextLength,
             MaxQuality = Config.MaxQualityLength,
             MaxRadius = Config.MaxRadius,
-            MaxWanted = Math.Clamp(Config.MaxWantedItems, 1, 6),
+            MaxWanted = Math.Clamp(Config.MaxWantedItems, 1, CgConfig.WantedSlots),
             OpenContracts = Service.OpenCount(player.PlayerUID),
             MaxOpen = Config.MaxOpenContractsPerIssuer,
             PlayerX = player.Entity.Pos.X,

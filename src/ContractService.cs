@@ -124,7 +124,7 @@ namespace ContratsGages
             }
             if (list.Count == 0) return "err-item-missing";
 
-            int max = Math.Clamp(cfg.MaxWantedItems, 1, 6);
+            int max = Math.Clamp(cfg.MaxWantedItems, 1, CgConfig.WantedSlots);
             if (list.Count > max) { args = new object[] { max }; return "err-wants-too-many"; }
             for (int i = 0; i < list.Count; i++)
                 for (int j = i + 1; j < list.Count; j++)

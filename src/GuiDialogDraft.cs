@@ -383,7 +383,7 @@ namespace ContratsGages
             if (area != null)
             {
                 area.OnCursorMoved = (_, caretY) => KeepCaretVisible(caretY);
-                composer.GetScrollbar("textscroll")?.SetHeights(64, (float)Math.Max(TextAreaHeight, area.Bounds.fixedHeight));
+                composer.GetScrollbar("textscroll")?.SetHeights((float)TextAreaHeight, (float)Math.Max(TextAreaHeight, area.Bounds.fixedHeight));
             }
             composer.GetTextInput("quality")?.SetValue(spec.Quality);
             composer.GetTextInput("quality")?.SetMaxLength(ctx.MaxQuality);

@@ -101,7 +101,7 @@ public class GuiElementInkButton : GuiElementControl
 
         double[] textColor = filled ? Ink.PaperLight : Ink.Text;
 
-        ctx.SelectFontFace("Almendra", FontSlant.Normal, FontWeight.Bold);
+        ctx.SelectFontFace(Ink.TitleFont, FontSlant.Normal, FontWeight.Bold);
         ctx.SetFontSize(scaled(fontSize));
         var te = ctx.TextExtents(text);
         double tx = (w - te.Width) / 2 - te.XBearing;

@@ -260,7 +260,7 @@ namespace ContratsGages
         public int MaxText = 500;
         public int MaxQuality = 40;
         public int MaxRadius = 64;
-        public int MaxWanted = 6;
+        public int MaxWanted = CgConfig.WantedSlots;
 
         public string[] Themes = Array.Empty<string>();
         public List<BoardDto> Boards = new List<BoardDto>();
